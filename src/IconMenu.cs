@@ -14,6 +14,17 @@ using UnityEngine;
 
 namespace RealShipIcons
 {
+    // Flight: the window belongs to the map view.
+    [KSPAddon(KSPAddon.Startup.Flight, false)]
+    public class IconMenuFlight : IconMenu { }
+
+    // Tracking station: shown without the map view, and with no Camera tab.
+    [KSPAddon(KSPAddon.Startup.TrackingStation, false)]
+    public class IconMenuTrackingStation : IconMenu
+    {
+        protected override bool InTrackingStation { get { return true; } }
+    }
+
     /// <summary>The in-game settings window: an AppLauncher toolbar button toggles a
     /// small IMGUI window, shown in the flight map view, or in the tracking station when
     /// <see cref="InTrackingStation"/> is true.</summary>

@@ -14,7 +14,7 @@ namespace RealShipIcons
 
         // Read a field or property off a target by name, public or not.
         // Returns fallback if the target, the member, or its value is missing.
-        public static T GetMember<T>(object target, string name, T fallback)
+        public static T GetMember<T>(object target, string name, T fallback = default(T))
         {
             if (target == null) return fallback;
             var t = target.GetType();

@@ -763,6 +763,7 @@ namespace RealShipIcons
                 result.Width  = w;
                 result.Height = h;
                 result.Extent = maxExtent;
+                result.Crop = orth * Mathf.Max(1f, (float)w / h);
                 result.NoseDir = toward;
                 result.NoseAngle = noseAngle;
 

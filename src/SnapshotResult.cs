@@ -21,5 +21,9 @@ namespace RealShipIcons
         public Quaternion Rot;
         public float HalfZ;
         public float Extent; // vehicle size, for size-aware icon scaling
+        // World-space half-size of the frame's longer side, and the plume compensation that
+        // VesselCapturer works out from it (1: none).
+        public float Crop;
+        public float Comp = 1f;
     }
 }

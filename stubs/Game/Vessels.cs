@@ -29,7 +29,7 @@ public interface ITargetable
     Vessel GetVessel();
 }
 
-// A vessel in the scene. Its transform sits at its world position (the body at the origin), moved
+// A vessel in the scene. Its transform sits at its world position (relative to the active vessel), moved
 // along its orbit each frame; a loaded vessel has its parts as child objects.
 public class Vessel : MonoBehaviour, ITargetable
 {
@@ -77,9 +77,16 @@ public class Vessel : MonoBehaviour, ITargetable
         UpdatePosition();
     }
 
+    // The world's origin follows the active vessel, as the game's does, so the parts of loaded
+    // vessels keep their float precision.
     public void UpdatePosition()
     {
-        if (orbit != null) transform.position = (Vector3)orbit.getPositionAtUT(Planetarium.GetUniversalTime());
+        if (orbit == null) return;
+        double ut = Planetarium.GetUniversalTime();
+        Vector3d at = orbit.getPositionAtUT(ut);
+        Vessel a = FlightGlobals.ActiveVessel;
+        if (a != null && a.orbit != null) at -= a.orbit.getPositionAtUT(ut);
+        transform.position = (Vector3)at;
     }
 
     // Builds the parts from the saved snapshots: a copy of each part's prefab at its saved

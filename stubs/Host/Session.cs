@@ -461,10 +461,19 @@ namespace Host
             Frame();
         }
 
-        // Runs frames until the window has taken the scripted input, then one more to redraw.
+        // Runs frames until the window has taken the scripted input, then one more to redraw. The
+        // mouse is pressed over the window meanwhile and stays there, as a player's would.
         private void Feed(string line)
         {
+            GUIHost.Control window = GUIHost.Controls.FirstOrDefault(c => c.Kind == "window");
+            if (window != null)
+            {
+                hoverVessel = null;
+                Input.mousePosition = new Vector3(window.Rect.center.x, Screen.height - window.Rect.center.y, 0f);
+            }
+            Input.SetMouseButton(0, true);
             for (int i = 0; i < 10 && GUIHost.Pending; i++) Frame();
+            Input.SetMouseButton(0, false);
             if (GUIHost.Pending) throw new InvalidOperationException("nothing on screen took '" + line + "'");
             Frame();
         }

@@ -69,6 +69,7 @@ namespace UnityEngine
             params GUILayoutOption[] options)
         {
             GUIHost.Add("window", text, 0f, 0);
+            GUIHost.Control window = GUIHost.Controls[GUIHost.Controls.Count - 1];
             int outerRows = GUIHost.rows, outerDepth = GUIHost.horizontalDepth;
             GUIHost.rows = 0;
             GUIHost.horizontalDepth = 0;
@@ -84,6 +85,7 @@ namespace UnityEngine
             }
             foreach (GUILayoutOption o in options)
                 if (o.IsWidth) screenRect.width = o.Size;
+            window.Rect = screenRect;
             return screenRect;
         }
 
@@ -182,6 +184,7 @@ namespace UnityEngine
             public string Text;
             public float Value;
             public bool Enabled;
+            public Rect Rect;     // a window's rect, top-left origin
         }
 
         private sealed class Scripted

@@ -603,7 +603,7 @@ namespace RealShipIcons
                 // Flipping the image pixels would mirror the vessel. Turning the view this way
                 // keeps it a true view.
                 up = -up; forward = -forward;
-                if (!longAlongUp) noseAngle = -90f;
+                if (!longAlongUp) noseAngle = -90f + rollDeg;
             }
 
             Quaternion faceAway = Quaternion.LookRotation(forward, up);

@@ -130,16 +130,7 @@ public class ConfigNode
         return null;
     }
 
-    public string[] GetValues(string name)
-    {
-        List<string> list = new List<string>();
-        foreach (Value v in values) if (v.name == name) list.Add(v.value);
-        return list.ToArray();
-    }
-
     public bool HasValue(string name) { return GetValue(name) != null; }
-
-    public bool HasNode(string name) { return GetNode(name) != null; }
 
     public ConfigNode GetNode(string name)
     {
@@ -167,12 +158,6 @@ public class ConfigNode
         ConfigNode n = new ConfigNode(name);
         nodes.Add(n);
         return n;
-    }
-
-    public ConfigNode AddNode(ConfigNode node)
-    {
-        nodes.Add(node);
-        return node;
     }
 }
 

@@ -14,11 +14,8 @@ public class KSPAddon : Attribute
 {
     public enum Startup
     {
-        Instantly,
         EveryScene,
-        MainMenu,
         SpaceCentre,
-        EditorAny,
         Flight,
         TrackingStation
     }
@@ -39,7 +36,6 @@ public enum GameScenes
     LOADING,
     MAINMENU,
     SPACECENTER,
-    EDITOR,
     FLIGHT,
     TRACKSTATION
 }
@@ -57,12 +53,10 @@ public static class HighLogic
 // A loaded save: the GAME node of persistent.sfs.
 public class Game
 {
-    public string Title = "";
     public FlightState flightState;
 
     public Game(ConfigNode node)
     {
-        Title = node.GetValue("title") ?? "";
         ConfigNode fs = node.GetNode("FLIGHTSTATE");
         flightState = new FlightState(fs ?? new ConfigNode("FLIGHTSTATE"));
     }
@@ -129,8 +123,6 @@ public class EventVoid
 
     public EventVoid(string name) { this.name = name; }
 
-    public int Count { get { return handlers.Count; } }
-
     public void Add(OnEvent handler)
     {
         if (!handlers.Contains(handler)) handlers.Add(handler);
@@ -158,8 +150,6 @@ public class EventData<T>
     private readonly List<OnEvent> handlers = new List<OnEvent>();
 
     public EventData(string name) { this.name = name; }
-
-    public int Count { get { return handlers.Count; } }
 
     public void Add(OnEvent handler)
     {

@@ -29,7 +29,6 @@ public class MapView : MonoBehaviour
             node.transform.SetParent(canvas.transform, false);
             ((RectTransform)node.transform).sizeDelta = new Vector2(24f, 24f);
             MapNode mn = node.AddComponent<MapNode>();
-            mn.mapObject = obj;
             VesselIconSprite.MakeIcon(node.transform, "VesselIcon", v.vesselType);
             node.SetActive(false);
 
@@ -198,6 +197,5 @@ namespace KSP.UI.Screens.Mapview
     // A vessel's node on the map: its GameObject holds the icon picture.
     public class MapNode : MonoBehaviour
     {
-        public MapObject mapObject;
     }
 }

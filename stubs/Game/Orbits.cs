@@ -1,7 +1,6 @@
 // Stand-in for the game (Assembly-CSharp): double vectors, Kepler orbits about a body, the orbit's
 // driver and line renderer, scaled space and the universal time.
 using System;
-using System.Globalization;
 using UnityEngine;
 
 public struct Vector3d
@@ -12,36 +11,12 @@ public struct Vector3d
 
     public static Vector3d zero { get { return new Vector3d(0, 0, 0); } }
 
-    public double sqrMagnitude { get { return x * x + y * y + z * z; } }
-    public double magnitude { get { return Math.Sqrt(sqrMagnitude); } }
-    public Vector3d normalized
-    {
-        get { double m = magnitude; return m > 1e-15 ? this / m : zero; }
-    }
-
-    public static double Dot(Vector3d a, Vector3d b) { return a.x * b.x + a.y * b.y + a.z * b.z; }
-
-    public static Vector3d Cross(Vector3d a, Vector3d b)
-    {
-        return new Vector3d(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
-    }
-
-    public static double Distance(Vector3d a, Vector3d b) { return (a - b).magnitude; }
-
     public static Vector3d operator +(Vector3d a, Vector3d b) { return new Vector3d(a.x + b.x, a.y + b.y, a.z + b.z); }
     public static Vector3d operator -(Vector3d a, Vector3d b) { return new Vector3d(a.x - b.x, a.y - b.y, a.z - b.z); }
-    public static Vector3d operator -(Vector3d a) { return new Vector3d(-a.x, -a.y, -a.z); }
     public static Vector3d operator *(Vector3d a, double d) { return new Vector3d(a.x * d, a.y * d, a.z * d); }
-    public static Vector3d operator *(double d, Vector3d a) { return new Vector3d(a.x * d, a.y * d, a.z * d); }
-    public static Vector3d operator /(Vector3d a, double d) { return new Vector3d(a.x / d, a.y / d, a.z / d); }
 
     public static explicit operator Vector3(Vector3d v) { return new Vector3((float)v.x, (float)v.y, (float)v.z); }
     public static implicit operator Vector3d(Vector3 v) { return new Vector3d(v.x, v.y, v.z); }
-
-    public override string ToString()
-    {
-        return string.Format(CultureInfo.InvariantCulture, "[{0:0.###}, {1:0.###}, {2:0.###}]", x, y, z);
-    }
 }
 
 // A body at a fixed position; orbits are about it.
@@ -68,8 +43,6 @@ public class Orbit
     // Time to the next patch change; none for an orbit that stays about its body.
     public double timeToTransition1 = double.PositiveInfinity;
     public double StartUT;
-
-    public Orbit() { }
 
     public Orbit(double inc, double e, double sma, double lan, double argPe, double mEp, double t, CelestialBody body)
     {
@@ -142,7 +115,6 @@ public class OrbitDriver
 {
     public Orbit orbit;
     public Color orbitColor = Color.white;
-    public Vessel vessel;
 }
 
 // The stock orbit line: how it draws, whether it has the focus and whether the mouse is over it.
@@ -167,7 +139,6 @@ public static class ScaledSpace
     public static float InverseScaleFactor { get { return 1f / 6000f; } }
 
     public static Vector3d LocalToScaledSpace(Vector3d p) { return p * (1.0 / 6000.0); }
-    public static Vector3d ScaledToLocalSpace(Vector3d p) { return p * 6000.0; }
 }
 
 // The universal time, set by the host.

@@ -8,9 +8,7 @@ using UnityEngine.UI;
 [Flags]
 public enum ControlTypes : ulong
 {
-    NONE = 0,
-    CAMERACONTROLS = 1UL << 21,
-    ALL = ulong.MaxValue
+    CAMERACONTROLS = 1UL << 21
 }
 
 // Named locks on the player's controls.
@@ -37,9 +35,7 @@ public class CameraManager
     {
         Flight,
         Map,
-        External,
-        IVA,
-        Internal
+        IVA
     }
 
     public static CameraManager Instance;
@@ -55,14 +51,10 @@ namespace KSP.UI.Screens
         [Flags]
         public enum AppScenes
         {
-            NEVER = 0,
             SPACECENTER = 1,
             FLIGHT = 2,
             MAPVIEW = 4,
-            VAB = 8,
-            SPH = 16,
-            TRACKSTATION = 32,
-            ALWAYS = 63
+            TRACKSTATION = 32
         }
 
         public static ApplicationLauncher Instance;
@@ -76,10 +68,6 @@ namespace KSP.UI.Screens
             ApplicationLauncherButton b = new ApplicationLauncherButton();
             b.onTrue = onTrue;
             b.onFalse = onFalse;
-            b.onHover = onHover;
-            b.onHoverOut = onHoverOut;
-            b.onEnable = onEnable;
-            b.onDisable = onDisable;
             b.VisibleInScenes = visibleInScenes;
             b.texture = texture;
             Buttons.Add(b);
@@ -104,7 +92,7 @@ namespace KSP.UI.Screens
     // A toggle button on the toolbar. Click turns it on or off and calls that callback.
     public class ApplicationLauncherButton
     {
-        public Callback onTrue, onFalse, onHover, onHoverOut, onEnable, onDisable;
+        public Callback onTrue, onFalse;
         public ApplicationLauncher.AppScenes VisibleInScenes;
         public Texture texture;
         public bool IsOn;

@@ -43,13 +43,9 @@ public class Vessel : MonoBehaviour, ITargetable
     public enum Situations
     {
         LANDED,
-        SPLASHED,
-        PRELAUNCH,
-        FLYING,
         SUB_ORBITAL,
         ORBITING,
-        ESCAPING,
-        DOCKED
+        ESCAPING
     }
 
     public Guid id;
@@ -110,7 +106,6 @@ public class Vessel : MonoBehaviour, ITargetable
             if (snap.mirror.x != 0f && snap.mirror.y != 0f && snap.mirror.z != 0f && p.transform.childCount > 0)
                 p.transform.GetChild(0).localScale = snap.mirror;
             p.flightID = snap.flightID;
-            p.vessel = this;
             bySnap[i] = p;
             parts.Add(p);
         }
@@ -137,15 +132,12 @@ public class Vessel : MonoBehaviour, ITargetable
 public class Part : MonoBehaviour
 {
     public List<PartModule> Modules = new List<PartModule>();
-    public Vessel vessel;
     public AvailablePart partInfo;
     public uint flightID;
 }
 
 public class PartModule : MonoBehaviour
 {
-    public Part part;
-    public Vessel vessel { get { return part != null ? part.vessel : null; } }
 }
 
 // An engine. Ignited, it gives its full thrust and shows a plume box behind the part.
@@ -189,7 +181,6 @@ public class ModuleWheelBase : PartModule
 public class AvailablePart
 {
     public string name = "";
-    public string title = "";
     public Part partPrefab;
     public ConfigNode partConfig;
 }
@@ -217,7 +208,6 @@ public static class PartLoader
         {
             AvailablePart info = new AvailablePart();
             info.name = n.GetValue("name") ?? "";
-            info.title = n.GetValue("title") ?? info.name;
             info.partConfig = n;
             info.partPrefab = Build(info);
             info.partPrefab.gameObject.name = info.name + " (prefab)";
@@ -257,7 +247,6 @@ public static class PartLoader
                 continue;
             }
             PartModule module = (PartModule)go.AddComponent(t);
-            module.part = part;
             // The node's other values set the module's public fields of those names.
             foreach (ConfigNode.Value v in m.values)
             {
@@ -351,7 +340,7 @@ public class ProtoVessel
         go.transform.rotation = rotation;
         if (orbit != null)
         {
-            v.orbitDriver = new OrbitDriver { orbit = orbit, vessel = v, orbitColor = VesselIconSprite.StockTint(vesselType) };
+            v.orbitDriver = new OrbitDriver { orbit = orbit, orbitColor = VesselIconSprite.StockTint(vesselType) };
             v.orbitRenderer = new OrbitRendererBase();
         }
         v.UpdatePosition();

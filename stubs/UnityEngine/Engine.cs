@@ -128,7 +128,6 @@ namespace UnityEngine
     {
         internal static double Now;
 
-        public static float time { get { return (float)Now; } }
         public static float unscaledTime { get { return (float)Now; } }
         public static float realtimeSinceStartup { get { return (float)Now; } }
         public static float deltaTime { get { return Engine.FrameSeconds; } }
@@ -148,7 +147,7 @@ namespace UnityEngine
         private static readonly bool[] Buttons = new bool[3];
 
         public static Vector3 mousePosition { get; set; }
-        public static Vector2 mouseScrollDelta { get; set; }
+        public static Vector2 mouseScrollDelta { get; }
 
         public static bool GetMouseButton(int button) { return button >= 0 && button < Buttons.Length && Buttons[button]; }
 
@@ -158,7 +157,7 @@ namespace UnityEngine
 
     public static class Screen
     {
-        public static int width { get; set; } = 1920;
-        public static int height { get; set; } = 1080;
+        public static int width { get; } = 1920;
+        public static int height { get; } = 1080;
     }
 }

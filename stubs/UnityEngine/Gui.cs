@@ -10,7 +10,7 @@ namespace UnityEngine
     {
     }
 
-    public enum EventType { Layout, Repaint }
+    public enum EventType { Repaint }
 
     public sealed class Event
     {
@@ -36,20 +36,10 @@ namespace UnityEngine
     {
         public delegate void WindowFunction(int id);
 
-        private static GUISkin current;
-
         public static Color color = Color.white;
         public static bool enabled = true;
 
-        public static GUISkin skin
-        {
-            get
-            {
-                if (current == null) current = new GUISkin();
-                return current;
-            }
-            set { current = value; }
-        }
+        public static GUISkin skin { get; set; }
 
         // The host scripts no mouse drags, so a window never moves by itself.
         public static void DragWindow(Rect position) { }

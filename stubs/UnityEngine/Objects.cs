@@ -8,14 +8,6 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
-        DontSave = 52,
         HideAndDontSave = 61
     }
 
@@ -37,8 +29,6 @@ namespace UnityEngine
         }
 
         public static bool operator !=(Object a, Object b) { return !(a == b); }
-
-        public static implicit operator bool(Object o) { return (object)o != null && !o.destroyed; }
 
         // Inside a frame the object goes at the end of it; outside one, at once.
         public static void Destroy(Object obj)
@@ -69,11 +59,6 @@ namespace UnityEngine
             else if (c != null) c.TearDown();
             destroyed = true;
         }
-
-        public override string ToString()
-        {
-            return name + " (" + GetType().FullName + ")";
-        }
     }
 
     public sealed class GameObject : Object
@@ -86,8 +71,6 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         private Transform tf;
         private bool active = true;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name)
         {
@@ -177,8 +160,6 @@ namespace UnityEngine
             return list.ToArray();
         }
 
-        public T[] GetComponentsInChildren<T>() { return GetComponentsInChildren<T>(false); }
-
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             List<T> list = new List<T>();
@@ -233,9 +214,7 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() { return go.GetComponent<T>(); }
-        public Component GetComponent(Type type) { return go.GetComponent(type); }
         public T[] GetComponents<T>() { return go.GetComponents<T>(); }
-        public T[] GetComponentsInChildren<T>() { return go.GetComponentsInChildren<T>(false); }
         public T[] GetComponentsInChildren<T>(bool includeInactive) { return go.GetComponentsInChildren<T>(includeInactive); }
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) { go.GetComponentsInChildren(includeInactive, result); }
 
@@ -282,7 +261,7 @@ namespace UnityEngine
         public Vector3 localScale { get; set; } = Vector3.one;
         public Quaternion localRotation { get { return localRot; } set { localRot = value.Normalized(); } }
 
-        public Transform parent { get { return parentT; } set { SetParent(value, true); } }
+        public Transform parent { get { return parentT; } }
         public int childCount { get { return children.Count; } }
         public Transform GetChild(int index) { return children[index]; }
 
@@ -348,8 +327,7 @@ namespace UnityEngine
             set { localRotation = parentT == null ? value : Quaternion.Inverse(parentT.rotation) * value; }
         }
 
-        public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
-        public Vector3 localEulerAngles { get { return localRot.eulerAngles; } set { localRotation = Quaternion.Euler(value); } }
+        public Vector3 localEulerAngles { get { return localRot.eulerAngles; } }
 
         // The world matrix with the world rotation taken out, read along its diagonal.
         public Vector3 lossyScale { get { return ScaleOf(localToWorldMatrix, rotation); } }
@@ -367,7 +345,6 @@ namespace UnityEngine
 
         public Vector3 TransformPoint(Vector3 p) { return localToWorldMatrix.MultiplyPoint3x4(p); }
         public Vector3 InverseTransformPoint(Vector3 p) { return worldToLocalMatrix.MultiplyPoint3x4(p); }
-        public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
 
         public void SetPositionAndRotation(Vector3 pos, Quaternion rot)
         {

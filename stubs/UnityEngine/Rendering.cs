@@ -13,9 +13,9 @@ namespace UnityEngine.Rendering
 
     public enum BlendMode { SrcAlpha, OneMinusSrcAlpha }
 
-    public enum CullMode { Off, Back }
+    public enum CullMode { Off }
 
-    public enum CompareFunction { LessEqual, Always }
+    public enum CompareFunction { Always }
 }
 
 namespace Unity.Collections
@@ -26,8 +26,6 @@ namespace Unity.Collections
         private readonly T[] items;
 
         internal NativeArray(T[] items) { this.items = items; }
-
-        public int Length { get { return items.Length; } }
 
         public void CopyTo(T[] array)
         {
@@ -43,11 +41,11 @@ namespace UnityEngine
     using UnityEngine.Rendering;
     using Unity.Collections;
 
-    public enum CameraClearFlags { Skybox, SolidColor, Depth, Nothing }
+    public enum CameraClearFlags { Skybox, SolidColor }
 
     public enum LightType { Point, Directional }
 
-    public enum LightShadows { None, Hard }
+    public enum LightShadows { None }
 
     public enum TextureFormat { ARGB32, RGBA32 }
 
@@ -186,7 +184,6 @@ namespace UnityEngine
     public class Renderer : Component
     {
         private Material[] materials = new Material[0];
-        private bool instanced;
 
         public bool enabled = true;
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
@@ -206,21 +203,6 @@ namespace UnityEngine
                 if (materials.Length == 0) materials = new Material[1];
                 materials[0] = value;
             }
-        }
-
-        // The first access makes the renderer its own copy of the shared material.
-        public Material material
-        {
-            get
-            {
-                if (!instanced && sharedMaterial != null)
-                {
-                    sharedMaterial = new Material(sharedMaterial);
-                    instanced = true;
-                }
-                return sharedMaterial;
-            }
-            set { sharedMaterial = value; instanced = true; }
         }
 
         // World-space box around the mesh bounds as placed by the transform.
@@ -283,9 +265,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh;
-
-        // The stand-in keeps no per-filter copy: mesh and sharedMesh are the same mesh.
-        public Mesh mesh { get { return sharedMesh; } set { sharedMesh = value; } }
     }
 
     public sealed class Mesh : Object
@@ -313,32 +292,15 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        private readonly Dictionary<string, int> ints = new Dictionary<string, int>();
-
-        public Shader shader;
         public Color color = Color.white;
 
         public Material(Shader shader)
         {
-            this.shader = shader;
             name = shader != null ? shader.name : "";
         }
 
-        public Material(Material source)
-        {
-            shader = source.shader;
-            color = source.color;
-            name = source.name;
-            foreach (KeyValuePair<string, int> kv in source.ints) ints[kv.Key] = kv.Value;
-        }
-
-        public void SetInt(string name, int value) { ints[name] = value; }
-
-        public int GetInt(string name)
-        {
-            int v;
-            return ints.TryGetValue(name, out v) ? v : 0;
-        }
+        // Nothing reads the value back in the stand-in.
+        public void SetInt(string name, int value) { }
 
         // Nothing to bind in the stand-in; the pass always exists.
         public bool SetPass(int pass) { return pass == 0; }
@@ -479,13 +441,11 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
         {
             Sprite s = new Sprite();
             s.texture = texture;
-            s.rect = rect;
             s.name = texture != null ? texture.name : "";
             return s;
         }

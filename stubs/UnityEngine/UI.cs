@@ -2,7 +2,7 @@
 // (Image, RawImage) that hold the icons.
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay }
 
     [RequireComponent(typeof(RectTransform))]
     public sealed class Canvas : Behaviour

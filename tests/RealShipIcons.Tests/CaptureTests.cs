@@ -12,12 +12,6 @@ namespace RealShipIcons.Tests
 {
     public class CaptureTests
     {
-        // The add-on of that type the host created for the scene.
-        private static T Addon<T>() where T : Component
-        {
-            FieldInfo live = typeof(GameObject).GetField("Live", BindingFlags.Static | BindingFlags.NonPublic);
-            return ((List<GameObject>)live.GetValue(null)).Select(g => g.GetComponent<T>()).First(c => c != null);
-        }
 
         private static Dictionary<Guid, float> Times(VesselCapturer cap, string name)
         {
@@ -55,7 +49,7 @@ namespace RealShipIcons.Tests
         {
             using Session s = Support.NewSession();
             s.Run("scene Flight");
-            VesselCapturer cap = Addon<VesselCapturer>();
+            VesselCapturer cap = Support.Addon<VesselCapturer>();
             foreach (string d in new[] { "firstSeen", "lastCapture", "urgentAt" }) Times(cap, d).Clear();
             Vessel active = FlightGlobals.ActiveVessel, other = s.VesselNamed("Sky Hopper");
             const float t = 1000f;
@@ -94,7 +88,7 @@ namespace RealShipIcons.Tests
             using Session s = Support.NewSession();
             s.Run("scene Flight");
             s.Run("wait 3");
-            VesselCapturer cap = Addon<VesselCapturer>();
+            VesselCapturer cap = Support.Addon<VesselCapturer>();
             Dictionary<Guid, float> last = Times(cap, "lastCapture");
             Vessel active = FlightGlobals.ActiveVessel, hopper = s.VesselNamed("Sky Hopper");
             Vessel stage = s.VesselNamed("Spent Stage"), ada = s.VesselNamed("Ada on EVA");
@@ -141,7 +135,7 @@ namespace RealShipIcons.Tests
         {
             using Session s = Support.NewSession();
             s.Run("scene Flight");
-            VesselCapturer cap = Addon<VesselCapturer>();
+            VesselCapturer cap = Support.Addon<VesselCapturer>();
             Vessel v = FlightGlobals.ActiveVessel;
             ModuleEngines engine = v.parts.SelectMany(p => p.Modules).OfType<ModuleEngines>().First();
             Func<float, float> comp = crop =>

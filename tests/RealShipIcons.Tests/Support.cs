@@ -81,6 +81,15 @@ namespace RealShipIcons.Tests
             return s;
         }
 
+        // The add-on of that type the host created for the scene.
+        public static T Addon<T>() where T : Component
+        {
+            FieldInfo live = typeof(GameObject).GetField("Live", Statics);
+            foreach (GameObject g in (List<GameObject>)live.GetValue(null))
+                if (g.GetComponent<T>() != null) return g.GetComponent<T>();
+            return null;
+        }
+
         // A private member of the plug-in, read or called by name.
         public static object Call(Type t, object target, string name, params object[] args)
         {

@@ -73,7 +73,7 @@ namespace RealShipIcons.Tests
 
             Image hopper = MapPicture(s.VesselNamed("Sky Hopper"));
             Assert.NotSame(VesselIconSprite.StockSprite(VesselType.Plane), hopper.sprite);
-            UnityEngine.Object.Destroy(Addon<IconSwapper>().gameObject);
+            UnityEngine.Object.Destroy(Support.Addon<IconSwapper>().gameObject);
             AssertStock(hopper, VesselType.Plane);
         }
 
@@ -234,12 +234,6 @@ namespace RealShipIcons.Tests
             Assert.Equal(256 + 10, lowerBound(tPeri + period + tOff[10] - 0.001));
             Assert.Equal(256, lowerBound(tPeri + period - 0.001));
             Assert.Equal(tPeri - period + tOff[255], timeOf(-1));
-        }
-
-        private static T Addon<T>() where T : Component
-        {
-            FieldInfo live = typeof(GameObject).GetField("Live", BindingFlags.Static | BindingFlags.NonPublic);
-            return ((List<GameObject>)live.GetValue(null)).Select(g => g.GetComponent<T>()).First(c => c != null);
         }
     }
 }

@@ -47,36 +47,38 @@ namespace RealShipIcons.Tests
         [Fact]
         public void Score_TiersAndEligibility()
         {
-            using Session s = Support.NewSession();
-            s.Run("scene Flight");
-            VesselCapturer cap = Support.Addon<VesselCapturer>();
-            foreach (string d in new[] { "firstSeen", "lastCapture", "urgentAt" }) Times(cap, d).Clear();
-            Vessel active = FlightGlobals.ActiveVessel, other = s.VesselNamed("Sky Hopper");
-            const float t = 1000f;
+            using (Session s = Support.NewSession())
+            {
+                s.Run("scene Flight");
+                VesselCapturer cap = Support.Addon<VesselCapturer>();
+                foreach (string d in new[] { "firstSeen", "lastCapture", "urgentAt" }) Times(cap, d).Clear();
+                Vessel active = FlightGlobals.ActiveVessel, other = s.VesselNamed("Sky Hopper");
+                const float t = 1000f;
 
-            Assert.Equal(0f, Score(cap, active, t));
-            Score(cap, other, t);
-            Assert.Equal(0f, Score(cap, active, t + 0.5f));
-            Assert.Equal(500f, Score(cap, active, t + 1f));
-            Times(cap, "lastCapture")[active.id] = t + 1f;
-            Times(cap, "lastCapture")[other.id] = t + 1f;
-            Assert.Equal(0f, Score(cap, active, t + 20f));
-            Assert.Equal(2f, Score(cap, active, t + 41f));
-            Assert.Equal(0f, Score(cap, other, t + 41f));
-            Assert.Equal(2f, Score(cap, other, t + 121f));
-            Times(cap, "urgentAt")[other.id] = t + 130f;
-            Assert.True(Score(cap, other, t + 125f) < 1000f);
-            Assert.Equal(1002f, Score(cap, other, t + 132f));
+                Assert.Equal(0f, Score(cap, active, t));
+                Score(cap, other, t);
+                Assert.Equal(0f, Score(cap, active, t + 0.5f));
+                Assert.Equal(500f, Score(cap, active, t + 1f));
+                Times(cap, "lastCapture")[active.id] = t + 1f;
+                Times(cap, "lastCapture")[other.id] = t + 1f;
+                Assert.Equal(0f, Score(cap, active, t + 20f));
+                Assert.Equal(2f, Score(cap, active, t + 41f));
+                Assert.Equal(0f, Score(cap, other, t + 41f));
+                Assert.Equal(2f, Score(cap, other, t + 121f));
+                Times(cap, "urgentAt")[other.id] = t + 130f;
+                Assert.True(Score(cap, other, t + 125f) < 1000f);
+                Assert.Equal(1002f, Score(cap, other, t + 132f));
 
-            Assert.True(Eligible(active));
-            Assert.False(Eligible(s.VesselNamed("Scout Probe")));
-            CameraManager.Instance.currentCameraMode = CameraManager.CameraMode.IVA;
-            Assert.False(Eligible(active));
-            Assert.True(Eligible(other));
-            Settings.SetTypeEnabled(VesselType.Plane, false);
-            Assert.False(Eligible(other));
-            s.VesselNamed("Ada on EVA").state = Vessel.State.DEAD;
-            Assert.False(Eligible(s.VesselNamed("Ada on EVA")));
+                Assert.True(Eligible(active));
+                Assert.False(Eligible(s.VesselNamed("Scout Probe")));
+                CameraManager.Instance.currentCameraMode = CameraManager.CameraMode.IVA;
+                Assert.False(Eligible(active));
+                Assert.True(Eligible(other));
+                Settings.SetTypeEnabled(VesselType.Plane, false);
+                Assert.False(Eligible(other));
+                s.VesselNamed("Ada on EVA").state = Vessel.State.DEAD;
+                Assert.False(Eligible(s.VesselNamed("Ada on EVA")));
+            }
         }
 
         // Catches: a trigger that does not photograph its vessel when it should (a refresh request,
@@ -85,47 +87,49 @@ namespace RealShipIcons.Tests
         [Fact]
         public void Capture_Triggers()
         {
-            using Session s = Support.NewSession();
-            s.Run("scene Flight");
-            s.Run("wait 3");
-            VesselCapturer cap = Support.Addon<VesselCapturer>();
-            Dictionary<Guid, float> last = Times(cap, "lastCapture");
-            Vessel active = FlightGlobals.ActiveVessel, hopper = s.VesselNamed("Sky Hopper");
-            Vessel stage = s.VesselNamed("Spent Stage"), ada = s.VesselNamed("Ada on EVA");
-            Assert.Equal(4, last.Count);
+            using (Session s = Support.NewSession())
+            {
+                s.Run("scene Flight");
+                s.Run("wait 3");
+                VesselCapturer cap = Support.Addon<VesselCapturer>();
+                Dictionary<Guid, float> last = Times(cap, "lastCapture");
+                Vessel active = FlightGlobals.ActiveVessel, hopper = s.VesselNamed("Sky Hopper");
+                Vessel stage = s.VesselNamed("Spent Stage"), ada = s.VesselNamed("Ada on EVA");
+                Assert.Equal(4, last.Count);
 
-            s.Run("map on");
-            s.Run("wait 0.1");
-            float before = last[ada.id];
-            VesselCapturer.RequestRefresh(ada.id);
-            s.Run("wait 0.1");
-            Assert.True(last[ada.id] > before);
+                s.Run("map on");
+                s.Run("wait 0.1");
+                float before = last[ada.id];
+                VesselCapturer.RequestRefresh(ada.id);
+                s.Run("wait 0.1");
+                Assert.True(last[ada.id] > before);
 
-            before = last[hopper.id];
-            s.Run("modify Sky Hopper");
-            s.Run("wait 0.3");
-            Assert.Equal(before, last[hopper.id]);
-            s.Run("wait 0.6");
-            Assert.True(last[hopper.id] > before);
+                before = last[hopper.id];
+                s.Run("modify Sky Hopper");
+                s.Run("wait 0.3");
+                Assert.Equal(before, last[hopper.id]);
+                s.Run("wait 0.6");
+                Assert.True(last[hopper.id] > before);
 
-            Settings.Animated = true;
-            s.Run("wait 0.3");
-            before = last[active.id];
-            s.Run("thrust on");
-            s.Run("wait 1");
-            Assert.True(last[active.id] > before);
+                Settings.Animated = true;
+                s.Run("wait 0.3");
+                before = last[active.id];
+                s.Run("thrust on");
+                s.Run("wait 1");
+                Assert.True(last[active.id] > before);
 
-            before = last[stage.id];
-            s.Run("rails Spent Stage");
-            Assert.True(last[stage.id] > before);
+                before = last[stage.id];
+                s.Run("rails Spent Stage");
+                Assert.True(last[stage.id] > before);
 
-            s.Run("wait 2.5");
-            VesselCapturer.RequestRefresh(ada.id);
-            s.Run("wait 0.1");
-            float adaLast = last[ada.id], hopperLast = last[hopper.id];
-            s.Run("scene SpaceCentre");
-            Assert.Equal(adaLast, last[ada.id]);
-            Assert.True(last[hopper.id] > hopperLast);
+                s.Run("wait 2.5");
+                VesselCapturer.RequestRefresh(ada.id);
+                s.Run("wait 0.1");
+                float adaLast = last[ada.id], hopperLast = last[hopper.id];
+                s.Run("scene SpaceCentre");
+                Assert.Equal(adaLast, last[ada.id]);
+                Assert.True(last[hopper.id] > hopperLast);
+            }
         }
 
         // Catches: the idle crop not remembered, the compensation not crop over idle crop, not
@@ -133,23 +137,25 @@ namespace RealShipIcons.Tests
         [Fact]
         public void CompFor_IdleCropAgainstThrusting()
         {
-            using Session s = Support.NewSession();
-            s.Run("scene Flight");
-            VesselCapturer cap = Support.Addon<VesselCapturer>();
-            Vessel v = FlightGlobals.ActiveVessel;
-            ModuleEngines engine = v.parts.SelectMany(p => p.Modules).OfType<ModuleEngines>().First();
-            Func<float, float> comp = crop =>
-                (float)Support.Call(typeof(VesselCapturer), cap, "CompFor", v, new SnapshotResult { Crop = crop });
+            using (Session s = Support.NewSession())
+            {
+                s.Run("scene Flight");
+                VesselCapturer cap = Support.Addon<VesselCapturer>();
+                Vessel v = FlightGlobals.ActiveVessel;
+                ModuleEngines engine = v.parts.SelectMany(p => p.Modules).OfType<ModuleEngines>().First();
+                Func<float, float> comp = crop =>
+                    (float)Support.Call(typeof(VesselCapturer), cap, "CompFor", v, new SnapshotResult { Crop = crop });
 
-            Assert.Equal(1f, comp(2f));
-            engine.EngineIgnited = true;
-            engine.finalThrust = 200f;
-            Assert.Equal(1.3f, comp(2.6f), 3);
-            Assert.Equal(1f, comp(2.05f));
-            Assert.Equal(3f, comp(10f));
-            Assert.Equal(1f, comp(0f));
-            v.parts.RemoveAt(1);
-            Assert.Equal(1f, comp(2.6f));
+                Assert.Equal(1f, comp(2f));
+                engine.EngineIgnited = true;
+                engine.finalThrust = 200f;
+                Assert.Equal(1.3f, comp(2.6f), 3);
+                Assert.Equal(1f, comp(2.05f));
+                Assert.Equal(3f, comp(10f));
+                Assert.Equal(1f, comp(0f));
+                v.parts.RemoveAt(1);
+                Assert.Equal(1f, comp(2.6f));
+            }
         }
 
         // Catches: a failed attempt retried in the same save (in another scene too), ResetAttempted
@@ -157,25 +163,27 @@ namespace RealShipIcons.Tests
         [Fact]
         public void Backfill_AttemptsPerSave()
         {
-            using Session s = Support.NewSession();
-            List<ProtoVessel> saved = HighLogic.CurrentGame.flightState.protoVessels;
-            Guid probe = Saved("Scout Probe").vesselID;
-            s.Run("scene SpaceCentre");
-            s.Run("wait 4");
-            Assert.True(IconCache.HasCurrent(probe));
+            using (Session s = Support.NewSession())
+            {
+                List<ProtoVessel> saved = HighLogic.CurrentGame.flightState.protoVessels;
+                Guid probe = Saved("Scout Probe").vesselID;
+                s.Run("scene SpaceCentre");
+                s.Run("wait 4");
+                Assert.True(IconCache.HasCurrent(probe));
 
-            IconCache.Invalidate(probe);
-            s.Run("scene TrackingStation");
-            s.Run("wait 3");
-            Assert.False(IconCache.HasCurrent(probe));
-            SnapshotBackfill.ResetAttempted();
-            s.Run("wait 0.5");
-            Assert.True(IconCache.HasCurrent(probe));
+                IconCache.Invalidate(probe);
+                s.Run("scene TrackingStation");
+                s.Run("wait 3");
+                Assert.False(IconCache.HasCurrent(probe));
+                SnapshotBackfill.ResetAttempted();
+                s.Run("wait 0.5");
+                Assert.True(IconCache.HasCurrent(probe));
 
-            HighLogic.SaveFolder = "other";
-            s.Run("scene SpaceCentre");
-            s.Run("wait 4");
-            Assert.Equal(6, saved.Count(p => IconCache.HasCurrent(p.vesselID)));
+                HighLogic.SaveFolder = "other";
+                s.Run("scene SpaceCentre");
+                s.Run("wait 4");
+                Assert.Equal(6, saved.Count(p => IconCache.HasCurrent(p.vesselID)));
+            }
         }
 
         // Catches: a bitmap side off the 16 px steps, an aspect past 0.4..2.5, or a frame not
@@ -183,30 +191,32 @@ namespace RealShipIcons.Tests
         [Fact]
         public void Render_FramingAspectClampAndSnap()
         {
-            using Session s = Support.NewSession();
-            Assert.Equal(32, (int)Support.Call(typeof(SnapshotRenderer), null, "Snap", 10f));
-            Assert.Equal(96, (int)Support.Call(typeof(SnapshotRenderer), null, "Snap", 100f));
-            // A long side of 160 px and a side view of the 4.2 x 1.25 m stack: aspect 0.34 unclamped.
-            Settings.SizeReference = 1f;
-            ProtoVessel comet = Saved("Comet Explorer");
-            ViewOverrides.Set(comet.vesselID, new ViewOverride());
+            using (Session s = Support.NewSession())
+            {
+                Assert.Equal(32, (int)Support.Call(typeof(SnapshotRenderer), null, "Snap", 10f));
+                Assert.Equal(96, (int)Support.Call(typeof(SnapshotRenderer), null, "Snap", 100f));
+                // A long side of 160 px and a side view of the 4.2 x 1.25 m stack: aspect 0.34 unclamped.
+                Settings.SizeReference = 1f;
+                ProtoVessel comet = Saved("Comet Explorer");
+                ViewOverrides.Set(comet.vesselID, new ViewOverride());
 
-            SnapshotResult r = SnapshotRenderer.RenderProto(comet);
+                SnapshotResult r = SnapshotRenderer.RenderProto(comet);
 
-            Assert.Equal(4.2f, r.Extent, 3);
-            Assert.Equal(160, r.Height);
-            Assert.Equal(64, r.Width);
-            int top = -1, bottom = r.Height, left = r.Width, right = -1;
-            for (int y = 0; y < r.Height; y++)
-                for (int x = 0; x < r.Width; x++)
-                    if (r.Pixels[y * r.Width + x].a > 128)
-                    {
-                        top = Math.Max(top, y); bottom = Math.Min(bottom, y);
-                        left = Math.Min(left, x); right = Math.Max(right, x);
-                    }
-            Assert.InRange(bottom, 1, 12);
-            Assert.InRange(r.Height - 1 - top - bottom, -1, 1);
-            Assert.InRange(r.Width - 1 - right - left, -1, 1);
+                Assert.Equal(4.2f, r.Extent, 3);
+                Assert.Equal(160, r.Height);
+                Assert.Equal(64, r.Width);
+                int top = -1, bottom = r.Height, left = r.Width, right = -1;
+                for (int y = 0; y < r.Height; y++)
+                    for (int x = 0; x < r.Width; x++)
+                        if (r.Pixels[y * r.Width + x].a > 128)
+                        {
+                            top = Math.Max(top, y); bottom = Math.Min(bottom, y);
+                            left = Math.Min(left, x); right = Math.Max(right, x);
+                        }
+                Assert.InRange(bottom, 1, 12);
+                Assert.InRange(r.Height - 1 - top - bottom, -1, 1);
+                Assert.InRange(r.Width - 1 - right - left, -1, 1);
+            }
         }
 
         // Catches: landing gear not put at the bottom of a flat vessel's picture, EVA kerbals and
@@ -215,47 +225,49 @@ namespace RealShipIcons.Tests
         [Fact]
         public void Render_GearLayoutAndOverrides()
         {
-            using Session s = Support.NewSession();
-            string text = "VESSEL\n{\n pid = 44444444444444444444444444444444\n type = Plane\n refTransform = 1\n";
-            int id = 1;
-            foreach (float y in new[] { -2f, 0f, 2f })
-                foreach (float x in new[] { -1.25f, 0f, 1.25f })
-                    text += " PART\n {\n name = tank\n flightID = " + id++ + "\n position = " + x + ", " + y + ", 0\n }\n";
-            text += " PART\n {\n name = wheel\n position = 0, 1.5, -0.9\n }\n PART\n {\n name = wheel\n position = 0, -1.5, -0.9\n }\n}\n";
-            ProtoVessel flat = new ProtoVessel(ConfigNode.Parse(text).GetNode("VESSEL"));
-            ViewOverrides.Set(flat.vesselID, new ViewOverride());
-            SnapshotResult r = SnapshotRenderer.RenderProto(flat);
-            Assert.True(r.Width > r.Height);
-            float wheelRows = 0, wheels = 0, tankRows = 0, tanks = 0;
-            for (int i = 0; i < r.Pixels.Length; i++)
+            using (Session s = Support.NewSession())
             {
-                Color32 c = r.Pixels[i];
-                if (c.a < 200) continue;
-                if (c.r < 60) { wheelRows += i / r.Width; wheels++; }
-                else if (c.r > 200) { tankRows += i / r.Width; tanks++; }
-            }
-            Assert.True(wheels > 0 && wheelRows / wheels < tankRows / tanks);
+                string text = "VESSEL\n{\n pid = 44444444444444444444444444444444\n type = Plane\n refTransform = 1\n";
+                int id = 1;
+                foreach (float y in new[] { -2f, 0f, 2f })
+                    foreach (float x in new[] { -1.25f, 0f, 1.25f })
+                        text += " PART\n {\n name = tank\n flightID = " + id++ + "\n position = " + x + ", " + y + ", 0\n }\n";
+                text += " PART\n {\n name = wheel\n position = 0, 1.5, -0.9\n }\n PART\n {\n name = wheel\n position = 0, -1.5, -0.9\n }\n}\n";
+                ProtoVessel flat = new ProtoVessel(ConfigNode.Parse(text).GetNode("VESSEL"));
+                ViewOverrides.Set(flat.vesselID, new ViewOverride());
+                SnapshotResult r = SnapshotRenderer.RenderProto(flat);
+                Assert.True(r.Width > r.Height);
+                float wheelRows = 0, wheels = 0, tankRows = 0, tanks = 0;
+                for (int i = 0; i < r.Pixels.Length; i++)
+                {
+                    Color32 c = r.Pixels[i];
+                    if (c.a < 200) continue;
+                    if (c.r < 60) { wheelRows += i / r.Width; wheels++; }
+                    else if (c.r > 200) { tankRows += i / r.Width; tanks++; }
+                }
+                Assert.True(wheels > 0 && wheelRows / wheels < tankRows / tanks);
 
-            Settings.Nose = NoseMode.Right;
-            Assert.Equal(0f, SnapshotRenderer.RenderProto(Saved("Comet Explorer")).NoseAngle);
-            Assert.Equal(90f, SnapshotRenderer.RenderProto(Saved("First Flag")).NoseAngle);
-            ProtoVessel ada = Saved("Ada on EVA");
-            r = SnapshotRenderer.RenderProto(ada);
-            Assert.Equal(90f, r.NoseAngle);
-            Assert.True(r.Height > r.Width);
-            ViewOverrides.Set(ada.vesselID, new ViewOverride { Yaw = 35f, Pitch = 25f, Layout = 2 });
-            Assert.Equal(0f, SnapshotRenderer.RenderProto(ada).NoseAngle);
+                Settings.Nose = NoseMode.Right;
+                Assert.Equal(0f, SnapshotRenderer.RenderProto(Saved("Comet Explorer")).NoseAngle);
+                Assert.Equal(90f, SnapshotRenderer.RenderProto(Saved("First Flag")).NoseAngle);
+                ProtoVessel ada = Saved("Ada on EVA");
+                r = SnapshotRenderer.RenderProto(ada);
+                Assert.Equal(90f, r.NoseAngle);
+                Assert.True(r.Height > r.Width);
+                ViewOverrides.Set(ada.vesselID, new ViewOverride { Yaw = 35f, Pitch = 25f, Layout = 2 });
+                Assert.Equal(0f, SnapshotRenderer.RenderProto(ada).NoseAngle);
 
-            Settings.Nose = NoseMode.Auto;
-            ProtoVessel comet = Saved("Comet Explorer");
-            foreach (ViewOverride o in new[] {
-                new ViewOverride { Yaw = 35f, Pitch = 25f, Roll = 30f },
-                new ViewOverride { Yaw = 35f, Pitch = 25f, Flip = true },
-                new ViewOverride { Yaw = 35f, Pitch = 25f, Roll = 30f, Flip = true } })
-            {
-                ViewOverrides.Set(comet.vesselID, o);
-                r = SnapshotRenderer.RenderProto(comet);
-                Assert.Equal(0f, Mathf.DeltaAngle(PictureNoseAngle(r), r.NoseAngle), 0);
+                Settings.Nose = NoseMode.Auto;
+                ProtoVessel comet = Saved("Comet Explorer");
+                foreach (ViewOverride o in new[] {
+                    new ViewOverride { Yaw = 35f, Pitch = 25f, Roll = 30f },
+                    new ViewOverride { Yaw = 35f, Pitch = 25f, Flip = true },
+                    new ViewOverride { Yaw = 35f, Pitch = 25f, Roll = 30f, Flip = true } })
+                {
+                    ViewOverrides.Set(comet.vesselID, o);
+                    r = SnapshotRenderer.RenderProto(comet);
+                    Assert.Equal(0f, Mathf.DeltaAngle(PictureNoseAngle(r), r.NoseAngle), 0);
+                }
             }
         }
 

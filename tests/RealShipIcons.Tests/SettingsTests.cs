@@ -31,56 +31,60 @@ namespace RealShipIcons.Tests
         [Fact]
         public void EnsureLoaded_BadValueKeptAndHideObjectsAddUp()
         {
-            using Session s = Support.NewSession();
-            Write(Path.Combine(s.Root, "GameData", "zz1", "a.cfg"),
-                "REAL_SHIP_ICONS_SETTINGS\n{\n viewPitch = 12\n hideObjects = Alpha, \n}\n");
-            Write(Path.Combine(s.Root, "GameData", "zz2", "b.cfg"),
-                "REAL_SHIP_ICONS_SETTINGS\n{\n viewPitch = steep\n hideObjects = Beta\n}\n");
-            GameDatabase.Instance.Load();
+            using (Session s = Support.NewSession())
+            {
+                Write(Path.Combine(s.Root, "GameData", "zz1", "a.cfg"),
+                    "REAL_SHIP_ICONS_SETTINGS\n{\n viewPitch = 12\n hideObjects = Alpha, \n}\n");
+                Write(Path.Combine(s.Root, "GameData", "zz2", "b.cfg"),
+                    "REAL_SHIP_ICONS_SETTINGS\n{\n viewPitch = steep\n hideObjects = Beta\n}\n");
+                GameDatabase.Instance.Load();
 
-            Settings.EnsureLoaded();
+                Settings.EnsureLoaded();
 
-            Assert.Equal(12f, Settings.ViewPitch);
-            Assert.True(Settings.IsHideListed("alpha"));
-            Assert.True(Settings.IsHideListed("Beta"));
+                Assert.Equal(12f, Settings.ViewPitch);
+                Assert.True(Settings.IsHideListed("alpha"));
+                Assert.True(Settings.IsHideListed("Beta"));
+            }
         }
 
         // Catches: a menu setting the user file does not write or read back the same.
         [Fact]
         public void UserFile_SaveUserThenLoadRoundTrips()
         {
-            using Session s = Support.NewSession();
-            Settings.MapIconScale = 1.75f; Settings.ListIconScale = 0.5f; Settings.SizeGrowth = 1.3f;
-            Settings.MinSizeScale = 1.5f; Settings.Animated = true; Settings.Enabled = false; Settings.Quality = 2;
-            Settings.OrbitTrails = true; Settings.HoverGrow = false; Settings.IconOutline = false;
-            Settings.NotesEnabled = true; Settings.HoverArea = 1.2f; Settings.DropdownOpen = true;
-            Settings.NotesMode = 1; Settings.PinnedEnabled = true; Settings.AdvTopics = 12345;
-            Settings.AdvSplit = 7; Settings.MoveAdvTopic(0, 1); Settings.TrailLength = 0.6f;
-            Settings.LabelScale = 1.4f; Settings.LabelBox = false; Settings.Exposure = 1.6f;
-            Settings.ShowDebris = false; Settings.Orientation = IconOrientation.Fixed;
-            Settings.SetTypeEnabled(VesselType.Rover, false);
-            Settings.SetLabelMode(VesselType.Probe, Settings.LabelAdv, 2);
-            Settings.SetPinnedMode(Settings.LabelTel, 1);
-            Settings.SetRoleMode(false, Settings.LabelFuel, 2);
-            int[] order = (int[])Settings.AdvOrder.Clone();
+            using (Session s = Support.NewSession())
+            {
+                Settings.MapIconScale = 1.75f; Settings.ListIconScale = 0.5f; Settings.SizeGrowth = 1.3f;
+                Settings.MinSizeScale = 1.5f; Settings.Animated = true; Settings.Enabled = false; Settings.Quality = 2;
+                Settings.OrbitTrails = true; Settings.HoverGrow = false; Settings.IconOutline = false;
+                Settings.NotesEnabled = true; Settings.HoverArea = 1.2f; Settings.DropdownOpen = true;
+                Settings.NotesMode = 1; Settings.PinnedEnabled = true; Settings.AdvTopics = 12345;
+                Settings.AdvSplit = 7; Settings.MoveAdvTopic(0, 1); Settings.TrailLength = 0.6f;
+                Settings.LabelScale = 1.4f; Settings.LabelBox = false; Settings.Exposure = 1.6f;
+                Settings.ShowDebris = false; Settings.Orientation = IconOrientation.Fixed;
+                Settings.SetTypeEnabled(VesselType.Rover, false);
+                Settings.SetLabelMode(VesselType.Probe, Settings.LabelAdv, 2);
+                Settings.SetPinnedMode(Settings.LabelTel, 1);
+                Settings.SetRoleMode(false, Settings.LabelFuel, 2);
+                int[] order = (int[])Settings.AdvOrder.Clone();
 
-            Settings.SaveUser();
-            Support.ResetStatics();
-            Settings.EnsureLoaded();
+                Settings.SaveUser();
+                Support.ResetStatics();
+                Settings.EnsureLoaded();
 
-            Assert.Equal(1.75f, Settings.MapIconScale); Assert.Equal(0.5f, Settings.ListIconScale);
-            Assert.Equal(1.3f, Settings.SizeGrowth); Assert.Equal(1.5f, Settings.MinSizeScale);
-            Assert.True(Settings.Animated); Assert.False(Settings.Enabled); Assert.Equal(2, Settings.Quality);
-            Assert.True(Settings.OrbitTrails); Assert.False(Settings.HoverGrow); Assert.False(Settings.IconOutline);
-            Assert.True(Settings.NotesEnabled); Assert.Equal(1.2f, Settings.HoverArea); Assert.True(Settings.DropdownOpen);
-            Assert.Equal(1, Settings.NotesMode); Assert.True(Settings.PinnedEnabled); Assert.Equal(12345, Settings.AdvTopics);
-            Assert.Equal(7, Settings.AdvSplit); Assert.Equal(order, Settings.AdvOrder); Assert.Equal(0.6f, Settings.TrailLength);
-            Assert.Equal(1.4f, Settings.LabelScale); Assert.False(Settings.LabelBox); Assert.Equal(1.6f, Settings.Exposure);
-            Assert.False(Settings.ShowDebris); Assert.Equal(IconOrientation.Fixed, Settings.Orientation);
-            Assert.False(Settings.IsTypeEnabled(VesselType.Rover)); Assert.True(Settings.IsTypeEnabled(VesselType.Ship));
-            Assert.Equal(2, Settings.LabelModeFor(VesselType.Probe, Settings.LabelAdv));
-            Assert.Equal(1, Settings.PinnedModeFor(Settings.LabelTel));
-            Assert.Equal(2, Settings.RoleModeFor(false, Settings.LabelFuel));
+                Assert.Equal(1.75f, Settings.MapIconScale); Assert.Equal(0.5f, Settings.ListIconScale);
+                Assert.Equal(1.3f, Settings.SizeGrowth); Assert.Equal(1.5f, Settings.MinSizeScale);
+                Assert.True(Settings.Animated); Assert.False(Settings.Enabled); Assert.Equal(2, Settings.Quality);
+                Assert.True(Settings.OrbitTrails); Assert.False(Settings.HoverGrow); Assert.False(Settings.IconOutline);
+                Assert.True(Settings.NotesEnabled); Assert.Equal(1.2f, Settings.HoverArea); Assert.True(Settings.DropdownOpen);
+                Assert.Equal(1, Settings.NotesMode); Assert.True(Settings.PinnedEnabled); Assert.Equal(12345, Settings.AdvTopics);
+                Assert.Equal(7, Settings.AdvSplit); Assert.Equal(order, Settings.AdvOrder); Assert.Equal(0.6f, Settings.TrailLength);
+                Assert.Equal(1.4f, Settings.LabelScale); Assert.False(Settings.LabelBox); Assert.Equal(1.6f, Settings.Exposure);
+                Assert.False(Settings.ShowDebris); Assert.Equal(IconOrientation.Fixed, Settings.Orientation);
+                Assert.False(Settings.IsTypeEnabled(VesselType.Rover)); Assert.True(Settings.IsTypeEnabled(VesselType.Ship));
+                Assert.Equal(2, Settings.LabelModeFor(VesselType.Probe, Settings.LabelAdv));
+                Assert.Equal(1, Settings.PinnedModeFor(Settings.LabelTel));
+                Assert.Equal(2, Settings.RoleModeFor(false, Settings.LabelFuel));
+            }
         }
 
         // Catches: unknown type names not dropped, a list of typos clearing every type, flags
@@ -88,25 +92,27 @@ namespace RealShipIcons.Tests
         [Fact]
         public void CaptureTypes_ParsedAndNoneClearsAll()
         {
-            using Session s = Support.NewSession();
-            Call("ParseTypes", "probe, Nonsense , Relay");
-            Assert.True(Settings.IsTypeEnabled(VesselType.Probe));
-            Assert.True(Settings.IsTypeEnabled(VesselType.Relay));
-            Assert.False(Settings.IsTypeEnabled(VesselType.Ship));
-            Call("ParseTypes", "typo, other");
-            Assert.True(Settings.IsTypeEnabled(VesselType.Probe));
+            using (Session s = Support.NewSession())
+            {
+                Call("ParseTypes", "probe, Nonsense , Relay");
+                Assert.True(Settings.IsTypeEnabled(VesselType.Probe));
+                Assert.True(Settings.IsTypeEnabled(VesselType.Relay));
+                Assert.False(Settings.IsTypeEnabled(VesselType.Ship));
+                Call("ParseTypes", "typo, other");
+                Assert.True(Settings.IsTypeEnabled(VesselType.Probe));
 
-            Settings.SetTypeEnabled(VesselType.Flag, true);
-            Settings.SetTypeEnabled(VesselType.Debris, false);
-            Assert.False(Settings.ShouldCapture(VesselType.Flag));
-            Assert.True(Settings.ShouldCapture(VesselType.Debris));
+                Settings.SetTypeEnabled(VesselType.Flag, true);
+                Settings.SetTypeEnabled(VesselType.Debris, false);
+                Assert.False(Settings.ShouldCapture(VesselType.Flag));
+                Assert.True(Settings.ShouldCapture(VesselType.Debris));
 
-            foreach (VesselType t in Enum.GetValues(typeof(VesselType))) Settings.SetTypeEnabled(t, false);
-            Settings.SaveUser();
-            Assert.Contains("vesselTypes = None", File.ReadAllText(UserFile(s)));
-            Settings.SetTypeEnabled(VesselType.Ship, true);
-            Call("LoadUser");
-            Assert.False(Settings.IsTypeEnabled(VesselType.Ship));
+                foreach (VesselType t in Enum.GetValues(typeof(VesselType))) Settings.SetTypeEnabled(t, false);
+                Settings.SaveUser();
+                Assert.Contains("vesselTypes = None", File.ReadAllText(UserFile(s)));
+                Settings.SetTypeEnabled(VesselType.Ship, true);
+                Call("LoadUser");
+                Assert.False(Settings.IsTypeEnabled(VesselType.Ship));
+            }
         }
 
         // Catches: an orientation alias not recognised, or unknown text changing the orientation.
@@ -233,28 +239,30 @@ namespace RealShipIcons.Tests
         [Fact]
         public void Presets_EmptyNameSortingAndMenuState()
         {
-            using Session s = Support.NewSession();
-            Assert.False(Settings.SavePreset("?!"));
-            Assert.Empty(Settings.PresetNames());
+            using (Session s = Support.NewSession())
+            {
+                Assert.False(Settings.SavePreset("?!"));
+                Assert.Empty(Settings.PresetNames());
 
-            Settings.MapIconScale = 2f;
-            Settings.DropdownOpen = true;
-            Assert.True(Settings.SavePreset("beta: fast"));
-            Settings.MapIconScale = 3f;
-            Assert.True(Settings.SavePreset("Alpha"));
-            Assert.Equal(new[] { "Alpha", "beta fast" }, Settings.PresetNames());
+                Settings.MapIconScale = 2f;
+                Settings.DropdownOpen = true;
+                Assert.True(Settings.SavePreset("beta: fast"));
+                Settings.MapIconScale = 3f;
+                Assert.True(Settings.SavePreset("Alpha"));
+                Assert.Equal(new[] { "Alpha", "beta fast" }, Settings.PresetNames());
 
-            Settings.DropdownOpen = false;
-            Settings.MapIconScale = 1f;
-            Assert.True(Settings.LoadPreset("beta: fast"));
-            Assert.Equal(2f, Settings.MapIconScale);
-            Assert.False(Settings.DropdownOpen);
-            Assert.False(Settings.LoadPreset("missing"));
-            Assert.Equal(2f, Settings.MapIconScale);
+                Settings.DropdownOpen = false;
+                Settings.MapIconScale = 1f;
+                Assert.True(Settings.LoadPreset("beta: fast"));
+                Assert.Equal(2f, Settings.MapIconScale);
+                Assert.False(Settings.DropdownOpen);
+                Assert.False(Settings.LoadPreset("missing"));
+                Assert.Equal(2f, Settings.MapIconScale);
 
-            Settings.DeletePreset("beta: fast");
-            Settings.DeletePreset("nope");
-            Assert.Equal(new[] { "Alpha" }, Settings.PresetNames());
+                Settings.DeletePreset("beta: fast");
+                Settings.DeletePreset("nope");
+                Assert.Equal(new[] { "Alpha" }, Settings.PresetNames());
+            }
         }
     }
 }

@@ -53,28 +53,30 @@ namespace RealShipIcons.Tests
         [Fact]
         public void Swap_PutsBackStockWhenMapOffIconGoneOrSceneGone()
         {
-            using Session s = Support.NewSession();
-            s.Run("scene Flight");
-            s.Run("map on");
-            s.Run("wait 3");
-            Vessel comet = FlightGlobals.ActiveVessel;
-            Image pic = MapPicture(comet);
-            Assert.NotSame(VesselIconSprite.StockSprite(VesselType.Ship), pic.sprite);
+            using (Session s = Support.NewSession())
+            {
+                s.Run("scene Flight");
+                s.Run("map on");
+                s.Run("wait 3");
+                Vessel comet = FlightGlobals.ActiveVessel;
+                Image pic = MapPicture(comet);
+                Assert.NotSame(VesselIconSprite.StockSprite(VesselType.Ship), pic.sprite);
 
-            s.Run("map off");
-            s.Run("wait 0.1");
-            AssertStock(pic, VesselType.Ship);
-            s.Run("map on");
-            s.Run("wait 0.1");
-            Assert.NotSame(VesselIconSprite.StockSprite(VesselType.Ship), pic.sprite);
-            IconCache.Invalidate(comet.id);
-            s.Run("wait 0.1");
-            AssertStock(pic, VesselType.Ship);
+                s.Run("map off");
+                s.Run("wait 0.1");
+                AssertStock(pic, VesselType.Ship);
+                s.Run("map on");
+                s.Run("wait 0.1");
+                Assert.NotSame(VesselIconSprite.StockSprite(VesselType.Ship), pic.sprite);
+                IconCache.Invalidate(comet.id);
+                s.Run("wait 0.1");
+                AssertStock(pic, VesselType.Ship);
 
-            Image hopper = MapPicture(s.VesselNamed("Sky Hopper"));
-            Assert.NotSame(VesselIconSprite.StockSprite(VesselType.Plane), hopper.sprite);
-            UnityEngine.Object.Destroy(Support.Addon<IconSwapper>().gameObject);
-            AssertStock(hopper, VesselType.Plane);
+                Image hopper = MapPicture(s.VesselNamed("Sky Hopper"));
+                Assert.NotSame(VesselIconSprite.StockSprite(VesselType.Plane), hopper.sprite);
+                UnityEngine.Object.Destroy(Support.Addon<IconSwapper>().gameObject);
+                AssertStock(hopper, VesselType.Plane);
+            }
         }
 
         // Catches: an icon not sized BaseIconPx x MapIconScale x SizeScaleFor x Comp along its long
@@ -84,39 +86,41 @@ namespace RealShipIcons.Tests
         [Fact]
         public void Swap_SizeTurnAndHoverGrowth()
         {
-            using Session s = Support.NewSession();
-            s.Run("scene Flight");
-            Vessel probe = s.VesselNamed("Scout Probe");
-            IconCache.Store(probe.id, Icon());
-            Settings.MapIconScale = 2f;
-            s.Run("map on");
-            s.Run("wait 0.1");
-            Image pic = MapPicture(probe);
-            float px = 24f * 2f * Settings.SizeScaleFor(40f) * 1.5f;
-            Assert.Equal(24f, IconSwapper.BaseIconPx);
-            Assert.Equal(px, OnScreen(pic).x, 2);
-            Assert.Equal(px / 2f, OnScreen(pic).y, 2);
-            Assert.Equal(0f, Turn(pic), 3);
+            using (Session s = Support.NewSession())
+            {
+                s.Run("scene Flight");
+                Vessel probe = s.VesselNamed("Scout Probe");
+                IconCache.Store(probe.id, Icon());
+                Settings.MapIconScale = 2f;
+                s.Run("map on");
+                s.Run("wait 0.1");
+                Image pic = MapPicture(probe);
+                float px = 24f * 2f * Settings.SizeScaleFor(40f) * 1.5f;
+                Assert.Equal(24f, IconSwapper.BaseIconPx);
+                Assert.Equal(px, OnScreen(pic).x, 2);
+                Assert.Equal(px / 2f, OnScreen(pic).y, 2);
+                Assert.Equal(0f, Turn(pic), 3);
 
-            Settings.Orientation = IconOrientation.Fixed;
-            s.Run("wait 0.1");
-            Assert.Equal(-20f, Turn(pic), 3);
-            Settings.Orientation = IconOrientation.RealDirection;
-            s.Run("wait 0.1");
-            Assert.Equal(-20f, Turn(pic), 3);
-            IconCache.Store(probe.id, Icon(90f, true));
-            s.Run("wait 0.1");
-            float upright = Turn(pic);
-            IconCache.Store(probe.id, Icon(60f, true));
-            s.Run("wait 0.1");
-            Assert.Equal(30f, Mathf.DeltaAngle(upright, Turn(pic)), 2);
+                Settings.Orientation = IconOrientation.Fixed;
+                s.Run("wait 0.1");
+                Assert.Equal(-20f, Turn(pic), 3);
+                Settings.Orientation = IconOrientation.RealDirection;
+                s.Run("wait 0.1");
+                Assert.Equal(-20f, Turn(pic), 3);
+                IconCache.Store(probe.id, Icon(90f, true));
+                s.Run("wait 0.1");
+                float upright = Turn(pic);
+                IconCache.Store(probe.id, Icon(60f, true));
+                s.Run("wait 0.1");
+                Assert.Equal(30f, Mathf.DeltaAngle(upright, Turn(pic)), 2);
 
-            s.Run("hover Scout Probe");
-            s.Run("wait 0.1");
-            Assert.Equal(px * 1.4f, OnScreen(pic).x, 2);
-            Settings.HoverGrow = false;
-            s.Run("wait 0.1");
-            Assert.Equal(px, OnScreen(pic).x, 2);
+                s.Run("hover Scout Probe");
+                s.Run("wait 0.1");
+                Assert.Equal(px * 1.4f, OnScreen(pic).x, 2);
+                Settings.HoverGrow = false;
+                s.Run("wait 0.1");
+                Assert.Equal(px, OnScreen(pic).x, 2);
+            }
         }
 
         // Catches: a picture whose node or own name is in the config's hideObjects still swapped,
@@ -124,19 +128,53 @@ namespace RealShipIcons.Tests
         [Fact]
         public void Swap_HideListedLeftAlone()
         {
-            using Session s = Support.NewSession();
-            string cfg = Path.Combine(s.Root, "GameData", "zz", "hide.cfg");
-            Directory.CreateDirectory(Path.GetDirectoryName(cfg));
-            File.WriteAllText(cfg, "REAL_SHIP_ICONS_SETTINGS\n{\n hideObjects = Icon, Sky Hopper\n}\n");
-            GameDatabase.Instance.Load();
-            s.Run("scene TrackingStation");
-            s.Run("wait 4");
+            using (Session s = Support.NewSession())
+            {
+                string cfg = Path.Combine(s.Root, "GameData", "zz", "hide.cfg");
+                Directory.CreateDirectory(Path.GetDirectoryName(cfg));
+                File.WriteAllText(cfg, "REAL_SHIP_ICONS_SETTINGS\n{\n hideObjects = Icon, Sky Hopper\n}\n");
+                GameDatabase.Instance.Load();
+                s.Run("scene TrackingStation");
+                s.Run("wait 4");
 
-            Assert.NotSame(VesselIconSprite.StockSprite(VesselType.Ship), MapPicture(s.VesselNamed("Comet Explorer")).sprite);
-            AssertStock(MapPicture(s.VesselNamed("Sky Hopper")), VesselType.Plane);
-            FieldInfo f = typeof(SpaceTracking).GetField("vesselWidgets", BindingFlags.Instance | BindingFlags.NonPublic);
-            foreach (TrackingStationWidget row in (List<TrackingStationWidget>)f.GetValue(SpaceTracking.Instance))
-                AssertStock(row.GetComponentsInChildren<Image>(true)[0], row.vessel.vesselType);
+                Assert.NotSame(VesselIconSprite.StockSprite(VesselType.Ship), MapPicture(s.VesselNamed("Comet Explorer")).sprite);
+                AssertStock(MapPicture(s.VesselNamed("Sky Hopper")), VesselType.Plane);
+                FieldInfo f = typeof(SpaceTracking).GetField("vesselWidgets", BindingFlags.Instance | BindingFlags.NonPublic);
+                foreach (TrackingStationWidget row in (List<TrackingStationWidget>)f.GetValue(SpaceTracking.Instance))
+                    AssertStock(row.GetComponentsInChildren<Image>(true)[0], row.vessel.vesselType);
+            }
+        }
+
+        // Catches: Exposure not scaling the icon's brightness, no dark rim round its covered
+        // pixels (or one over them), a new picture not fading in, or the stock tint kept or lost
+        // against KeepStockTint.
+        [Fact]
+        public void Swap_ExposureOutlineFadeAndTint()
+        {
+            using (Session s = Support.NewSession())
+            {
+                s.Run("scene Flight");
+                Vessel probe = s.VesselNamed("Scout Probe");
+                Color32[] px = new Color32[8 * 8];
+                for (int y = 2; y < 6; y++)
+                    for (int x = 2; x < 6; x++) px[y * 8 + x] = new Color32(100, 50, 20, 255);
+                IconCache.Store(probe.id, new SnapshotResult { Width = 8, Height = 8, Extent = 1f, Pixels = px });
+                Settings.Exposure = 2f;
+                s.Run("map on");
+                s.Run("wait 0.05");
+                Image pic = MapPicture(probe);
+                Assert.True(pic.color.a < 0.5f);
+                s.Run("wait 0.3");
+                Assert.Equal(Color.white, pic.color);
+                Color32[] shown = pic.sprite.texture.GetPixels32();
+                Assert.Equal(new Color32(200, 100, 40, 255), shown[3 * 8 + 3]);
+                Assert.Equal(new Color32(16, 16, 20, 220), shown[1 * 8 + 1]);
+                Assert.Equal(0, shown[0].a);
+
+                Settings.KeepStockTint = true;
+                s.Run("wait 0.1");
+                Assert.Equal(VesselIconSprite.StockTint(VesselType.Probe), pic.color);
+            }
         }
 
         // Catches: an icon overlapping the target's not hidden (or counted as shown), the target
@@ -145,25 +183,27 @@ namespace RealShipIcons.Tests
         [Fact]
         public void Swap_OverlapHiddenWithTarget()
         {
-            using Session s = Support.NewSession();
-            s.Run("scene Flight");
-            s.Run("map on");
-            Vessel scout = s.VesselNamed("Scout Probe"), relay = s.VesselNamed("Relay One");
-            relay.orbitDriver.orbit = scout.orbitDriver.orbit;
-            s.Run("target Scout Probe");
-            s.Run("wait 0.1");
-            Assert.True(MapPicture(scout).enabled);
-            Assert.False(MapPicture(relay).enabled);
-            Assert.Contains(scout.id, IconSwapper.ShownIds);
-            Assert.DoesNotContain(relay.id, IconSwapper.ShownIds);
+            using (Session s = Support.NewSession())
+            {
+                s.Run("scene Flight");
+                s.Run("map on");
+                Vessel scout = s.VesselNamed("Scout Probe"), relay = s.VesselNamed("Relay One");
+                relay.orbitDriver.orbit = scout.orbitDriver.orbit;
+                s.Run("target Scout Probe");
+                s.Run("wait 0.1");
+                Assert.True(MapPicture(scout).enabled);
+                Assert.False(MapPicture(relay).enabled);
+                Assert.Contains(scout.id, IconSwapper.ShownIds);
+                Assert.DoesNotContain(relay.id, IconSwapper.ShownIds);
 
-            s.Run("target none");
-            s.Run("wait 0.1");
-            Assert.True(MapPicture(relay).enabled);
-            Settings.HideOverlappingIcons = false;
-            s.Run("target Scout Probe");
-            s.Run("wait 0.1");
-            Assert.True(MapPicture(relay).enabled);
+                s.Run("target none");
+                s.Run("wait 0.1");
+                Assert.True(MapPicture(relay).enabled);
+                Settings.HideOverlappingIcons = false;
+                s.Run("target Scout Probe");
+                s.Run("wait 0.1");
+                Assert.True(MapPicture(relay).enabled);
+            }
         }
 
         // Catches: the target's stock line switched off, a line put back in another mode than it
@@ -171,33 +211,35 @@ namespace RealShipIcons.Tests
         [Fact]
         public void Trails_DrawModesHiddenAndPutBack()
         {
-            using Session s = Support.NewSession();
-            s.Run("scene Flight");
-            s.Run("map on");
-            Func<string, OrbitRendererBase> line = name => s.VesselNamed(name).orbitRenderer;
-            line("Relay One").drawMode = OrbitRendererBase.DrawMode.REDRAW_ONLY;
-            line("Spent Stage").drawMode = OrbitRendererBase.DrawMode.OFF;
-            Settings.OrbitTrails = true;
-            s.Run("wait 0.1");
-            Assert.Equal(OrbitRendererBase.DrawMode.OFF, line("Relay One").drawMode);
+            using (Session s = Support.NewSession())
+            {
+                s.Run("scene Flight");
+                s.Run("map on");
+                Func<string, OrbitRendererBase> line = name => s.VesselNamed(name).orbitRenderer;
+                line("Relay One").drawMode = OrbitRendererBase.DrawMode.REDRAW_ONLY;
+                line("Spent Stage").drawMode = OrbitRendererBase.DrawMode.OFF;
+                Settings.OrbitTrails = true;
+                s.Run("wait 0.1");
+                Assert.Equal(OrbitRendererBase.DrawMode.OFF, line("Relay One").drawMode);
 
-            s.Run("target Relay One");
-            s.Run("wait 0.1");
-            Assert.Equal(OrbitRendererBase.DrawMode.REDRAW_ONLY, line("Relay One").drawMode);
-            s.Run("target none");
-            s.Run("wait 0.1");
-            Assert.Equal(OrbitRendererBase.DrawMode.OFF, line("Relay One").drawMode);
+                s.Run("target Relay One");
+                s.Run("wait 0.1");
+                Assert.Equal(OrbitRendererBase.DrawMode.REDRAW_ONLY, line("Relay One").drawMode);
+                s.Run("target none");
+                s.Run("wait 0.1");
+                Assert.Equal(OrbitRendererBase.DrawMode.OFF, line("Relay One").drawMode);
 
-            Settings.OrbitTrails = false;
-            s.Run("wait 0.1");
-            Assert.Equal(OrbitRendererBase.DrawMode.REDRAW_ONLY, line("Relay One").drawMode);
-            Assert.Equal(OrbitRendererBase.DrawMode.REDRAW_AND_RECALCULATE, line("Scout Probe").drawMode);
-            Assert.Equal(OrbitRendererBase.DrawMode.OFF, line("Spent Stage").drawMode);
-            Settings.OrbitTrails = true;
-            s.Run("wait 0.1");
-            s.Run("map off");
-            s.Run("wait 0.1");
-            Assert.Equal(OrbitRendererBase.DrawMode.REDRAW_AND_RECALCULATE, line("Scout Probe").drawMode);
+                Settings.OrbitTrails = false;
+                s.Run("wait 0.1");
+                Assert.Equal(OrbitRendererBase.DrawMode.REDRAW_ONLY, line("Relay One").drawMode);
+                Assert.Equal(OrbitRendererBase.DrawMode.REDRAW_AND_RECALCULATE, line("Scout Probe").drawMode);
+                Assert.Equal(OrbitRendererBase.DrawMode.OFF, line("Spent Stage").drawMode);
+                Settings.OrbitTrails = true;
+                s.Run("wait 0.1");
+                s.Run("map off");
+                s.Run("wait 0.1");
+                Assert.Equal(OrbitRendererBase.DrawMode.REDRAW_AND_RECALCULATE, line("Scout Probe").drawMode);
+            }
         }
 
         // Catches: LowerBound not giving the first ring point at or after a time (before the

@@ -85,32 +85,24 @@ namespace RealShipIcons
             bool changed = !had || held.Width != result.Width || held.Height != result.Height
                 || !SamePixels(held.Pixels, result.Pixels);
             SnapshotResult entry = changed ? new SnapshotResult() : held;
+            // The animated path redraws the last full render's frame and carries no nose or frame
+            // data of its own: those stay as they were.
+            SnapshotResult frame = result.HasNose || !had ? result : held;
             entry.Width = result.Width;
             entry.Height = result.Height;
-            // The animated path renders no nose and reuses its pixel buffer: the nose stays as
-            // it was and the pixels are copied.
-            if (result.HasNose || !had)
-            {
-                entry.HasNose = result.HasNose;
-                entry.NoseLocal = result.NoseLocal;
-                entry.NoseDir = result.NoseDir;
-                entry.NoseAngle = result.NoseAngle;
-            }
-            else if (changed)
-            {
-                entry.HasNose = held.HasNose;
-                entry.NoseLocal = held.NoseLocal;
-                entry.NoseDir = held.NoseDir;
-                entry.NoseAngle = held.NoseAngle;
-            }
-            entry.CenterWorld = result.CenterWorld;
-            entry.Rot = result.Rot;
-            entry.HalfZ = result.HalfZ;
             entry.Extent = result.Extent;
-            entry.Crop = result.Crop;
-            entry.Comp = result.Comp;
+            entry.HasNose = frame.HasNose;
+            entry.NoseLocal = frame.NoseLocal;
+            entry.NoseDir = frame.NoseDir;
+            entry.NoseAngle = frame.NoseAngle;
+            entry.CenterWorld = frame.CenterWorld;
+            entry.Rot = frame.Rot;
+            entry.HalfZ = frame.HalfZ;
+            entry.Crop = frame.Crop;
+            entry.Comp = frame.Comp;
             if (changed)
             {
+                // RenderAnimated hands over a buffer it reuses: the cache keeps its own copy.
                 entry.Pixels = (Color32[])result.Pixels.Clone();
                 Items[id] = entry;
                 Missing.Remove(id);

@@ -103,7 +103,7 @@ public class PlanetariumCamera : MonoBehaviour
     }
 }
 
-// The stock vessel icon: a white glyph per vessel type, tinted by type.
+// The stock vessel icon: a placeholder sprite per vessel type, tinted by type.
 public class VesselIconSprite : MonoBehaviour
 {
     private static readonly Dictionary<VesselType, Sprite> Sprites = new Dictionary<VesselType, Sprite>();
@@ -127,6 +127,8 @@ public class VesselIconSprite : MonoBehaviour
         }
     }
 
+    // The stock art is not here: each type's sprite is a blank white placeholder, told apart by
+    // its name and tint.
     public static Sprite StockSprite(VesselType t)
     {
         Sprite s;
@@ -135,47 +137,13 @@ public class VesselIconSprite : MonoBehaviour
         Texture2D tex = new Texture2D(n, n, TextureFormat.RGBA32, false);
         tex.name = "stock " + t;
         Color32[] px = new Color32[n * n];
-        for (int y = 0; y < n; y++)
-        {
-            for (int x = 0; x < n; x++)
-            {
-                // u, v from -1 to 1 across the texture.
-                float u = (x + 0.5f) / n * 2f - 1f, v = (y + 0.5f) / n * 2f - 1f;
-                px[y * n + x] = Inside(t, u, v) ? new Color32(255, 255, 255, 255) : new Color32(255, 255, 255, 0);
-            }
-        }
+        for (int i = 0; i < px.Length; i++) px[i] = new Color32(255, 255, 255, 255);
         tex.SetPixels32(px);
         tex.Apply(false, false);
         s = Sprite.Create(tex, new Rect(0f, 0f, n, n), new Vector2(0.5f, 0.5f));
         s.name = "stock " + t;
         Sprites[t] = s;
         return s;
-    }
-
-    private static bool Inside(VesselType t, float u, float v)
-    {
-        float au = Math.Abs(u), av = Math.Abs(v);
-        switch (t)
-        {
-            case VesselType.Ship:
-            case VesselType.Lander:
-                return v > -0.7f && v < 0.8f && au < (0.8f - v) * 0.55f; // triangle, point up
-            case VesselType.Plane:
-            case VesselType.Station:
-                return (au < 0.25f && av < 0.85f) || (av < 0.25f && au < 0.85f); // plus
-            case VesselType.Probe:
-            case VesselType.SpaceObject:
-                return u * u + v * v < 0.7f; // disc
-            case VesselType.EVA:
-                return u * u + v * v < 0.3f; // small disc
-            case VesselType.Rover:
-            case VesselType.Base:
-                return au < 0.7f && av < 0.7f; // square
-            case VesselType.Debris:
-                return au < 0.4f && av < 0.4f; // small square
-            default:
-                return au + av < 0.9f; // diamond
-        }
     }
 
     // A child picture named name under parent: the stock sprite and tint, 24 x 24.

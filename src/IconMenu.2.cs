@@ -157,7 +157,7 @@ namespace RealShipIcons
             // and is removed only if this menu set it.
             if (on == lockSet) return;
             lockSet = on;
-            if (on) InputLockManager.SetControlLock(ControlTypes.GROUP_ABORT, LockId);
+            if (on) InputLockManager.SetControlLock(ControlTypes.CAMERACONTROLS, LockId);
             else InputLockManager.RemoveControlLock(LockId);
         }
 

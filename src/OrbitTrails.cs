@@ -91,9 +91,8 @@ namespace RealShipIcons
                 {
                     var v = list[i];
                     if (v == null || v.orbitRenderer == null || v.orbit == null) continue;
-                    if (SkipActive && v == FlightGlobals.ActiveVessel) continue;
                     if (!Settings.LabelsApplyTo(v.vesselType)) continue;
-                    if (IsSelected(v, v.orbitRenderer))
+                    if ((SkipActive && v == FlightGlobals.ActiveVessel) || IsSelected(v, v.orbitRenderer))
                     {
                         OrbitRendererBase.DrawMode m;
                         // Leaving saved on selection means the next deselect records whatever mode

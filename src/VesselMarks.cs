@@ -119,10 +119,10 @@ namespace RealShipIcons
         public static void SetPinned(Guid id, bool on)
         {
             EnsureLoaded();
-            // Save runs only when the pinned set itself changed; an expanded flag dropped here
-            // reaches the file with that write.
+            // Save runs when the pinned set or the expanded flag changed, so an expanded flag
+            // dropped here reaches the file too.
             bool changed = on ? pinned.Add(id) : pinned.Remove(id);
-            if (!on) expanded.Remove(id);
+            if (!on && expanded.Remove(id)) changed = true;
             if (changed) Save();
         }
 

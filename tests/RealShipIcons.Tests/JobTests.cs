@@ -257,7 +257,7 @@ namespace RealShipIcons.Tests
         }
 
         // Job 10: trails on not hiding the stock lines of unselected vessels or drawing no trails,
-        // or trails off not putting the lines back.
+        // a vessel switched to kept without its line, or trails off not putting the lines back.
         [Fact]
         public void OrbitTrails_HideStockLinesDrawTrailsAndPutBack()
         {
@@ -273,7 +273,12 @@ namespace RealShipIcons.Tests
                 Assert.Equal(OrbitRendererBase.DrawMode.OFF, other.orbitRenderer.drawMode);
                 Assert.Equal(OrbitRendererBase.DrawMode.REDRAW_AND_RECALCULATE, active.orbitRenderer.drawMode);
                 Assert.Equal(OrbitRendererBase.DrawMode.REDRAW_AND_RECALCULATE, flag.orbitRenderer.drawMode);
+                // A vessel switched to gets its stock line back.
+                s.Run("active Relay One");
+                s.Run("wait 0.1");
+                Assert.Equal(OrbitRendererBase.DrawMode.REDRAW_AND_RECALCULATE, other.orbitRenderer.drawMode);
 
+                GL.Read();
                 Settings.OrbitTrails = false;
                 s.Run("wait 0.1");
                 Assert.Equal(0, GL.Read().Strips);

@@ -525,7 +525,7 @@ namespace RealShipIcons
         {
             // With the dropdown button on, a Telemetry+ field that is off
             // is opened by that button instead.
-            return mode == 0 && field == 2 && Settings.DropdownButton ? "Toggle" : ModeNames[mode];
+            return mode == 0 && field == Settings.LabelAdv && Settings.DropdownButton ? "Toggle" : ModeNames[mode];
         }
 
         /// <summary>
@@ -534,7 +534,7 @@ namespace RealShipIcons
         /// </summary>
         private static int NextMode(int mode, int field)
         {
-            bool gated = field == 2 || field == 3;
+            bool gated = field == Settings.LabelAdv || field == Settings.LabelFuel;
             int next = (mode + 1) % 3;
             if (!gated && next == 0) next = 1;
             return next;
@@ -587,10 +587,10 @@ namespace RealShipIcons
             }
 
             // Current / Target role rows
-            for (int isCurrent = 0; isCurrent < 2; isCurrent++)
+            for (int role = 0; role < 2; role++)
             {
                 // The first pass draws the current-vessel row, the second the target-vessel row.
-                bool current = isCurrent == 0;
+                bool current = role == 0;
                 GUILayout.BeginHorizontal();
                 GUILayout.Label(current ? "Current" : "Target", GUILayout.Width(56f));
                 for (int f = 0; f < 3; f++)
@@ -617,7 +617,7 @@ namespace RealShipIcons
                     GUI.color = ModeTints[mode];
                     // The pinned Name button is drawn disabled, so its mode cannot be cycled from
                     // here.
-                    GUI.enabled = f != 0; // the pinned bank always carries its names
+                    GUI.enabled = f != Settings.LabelName; // the pinned bank always carries its names
                     if (GUILayout.Button(ModeName(mode, f), GUILayout.Width(92f)))
                     {
                         Settings.SetPinnedMode(f, NextMode(mode, f));
@@ -643,7 +643,7 @@ namespace RealShipIcons
             int movedFrom = -1, movedBy = 0;
             // The loop walks topicCount entries of Settings.AdvOrder, each entry indexing
             // Settings.AdvTopicNames.
-            int topicCount = 28;
+            int topicCount = Settings.AdvTopicCount;
             int split = Settings.AdvSplit;
             telemScroll = GUILayout.BeginScrollView(telemScroll, GUILayout.Height(620f));
             // Runs one step past the last topic so the divider can still be drawn when AdvSplit
@@ -727,9 +727,9 @@ namespace RealShipIcons
                 if (on != was) { Settings.SetTypeEnabled(t, on); Touch(); }
             }
             // Debris is switched through its own ShowDebris flag, not through the per-type table.
-            bool dbgWas = Settings.ShowDebris;
-            bool dbgOn = GUILayout.Toggle(dbgWas, "  Debris");
-            if (dbgOn != dbgWas) { Settings.ShowDebris = dbgOn; Touch(); }
+            bool debrisWas = Settings.ShowDebris;
+            bool debrisOn = GUILayout.Toggle(debrisWas, "  Debris");
+            if (debrisOn != debrisWas) { Settings.ShowDebris = debrisOn; Touch(); }
         }
 
         /// <summary>
@@ -902,9 +902,9 @@ namespace RealShipIcons
 
             GUILayout.BeginHorizontal();
             GUI.SetNextControlName("RSI_PresetName");
-            // The name field takes at most 24 characters; CleanPresetName then decides the final
-            // name, and an empty result is refused with a notice.
-            presetName = GUILayout.TextField(presetName, 24);
+            // The name field takes at most MaxPresetNameLength characters; CleanPresetName then
+            // decides the final name, and an empty result is refused with a notice.
+            presetName = GUILayout.TextField(presetName, Settings.MaxPresetNameLength);
             if (GUILayout.Button("Save as preset", GUILayout.Width(120f)))
             {
                 string name = Settings.CleanPresetName(presetName);

@@ -177,7 +177,7 @@ namespace RealShipIcons
         /// Reset value for the current and target tables: 2 for Name, 1 for Tel, 0 for Adv and
         /// Fuel, which equals their initial {2,1,0,0}.
         /// </summary>
-        private static int PinnedResetDefault(int field) { return field == 0 ? 2 : (field >= 2 ? 0 : 1); }
+        private static int RoleResetDefault(int field) { return field == LabelName ? 2 : (field >= LabelAdv ? 0 : 1); }
         private static readonly int[] CurrentModes = { 2, 1, 0, 0 };
         private static readonly int[] TargetModes = { 2, 1, 0, 0 };
 
@@ -387,8 +387,10 @@ namespace RealShipIcons
             }
         }
 
+        public const int MaxPresetNameLength = 24;
+
         // keeps letters, digits, spaces, hyphens and underscores; at most
-        // AdvFuel chars
+        // MaxPresetNameLength chars
         public static string CleanPresetName(string name)
         {
             string o = "";
@@ -400,9 +402,9 @@ namespace RealShipIcons
                 if (char.IsLetterOrDigit(c) || c == ' ' || c == '-' || c == '_') o += c;
             }
             o = o.Trim();                       // no trailing spaces
-            // AdvFuel is 24, so a 30-character name keeps its first 24 characters. Trimming again
-            // drops a space left at the cut.
-            return o.Length > AdvFuel ? o.Substring(0, AdvFuel).Trim() : o;
+            // A 30-character name keeps its first 24 characters. Trimming again drops a space left
+            // at the cut.
+            return o.Length > MaxPresetNameLength ? o.Substring(0, MaxPresetNameLength).Trim() : o;
         }
 
         public static List<string> PresetNames()
@@ -797,20 +799,20 @@ namespace RealShipIcons
                 for (int i = 0; i < 4; i++) m[i] = LabelModeFor(t, i);  // start from the shared default
                 LabelModes[t] = m;
             }
-            bool nameOnly = (field == LabelAdv || field == LabelFuel);  // Adv/Fuel may be hidden
+            bool detail = (field == LabelAdv || field == LabelFuel);  // Adv/Fuel may be hidden
             // Name and Tel stay at least 1, and all fields at most 2, e.g. setting Name to 0
             // stores 1.
-            m[field] = Math.Max(nameOnly ? 0 : 1, Math.Min(2, mode));
+            m[field] = Math.Max(detail ? 0 : 1, Math.Min(2, mode));
         }
         public static int PinnedModeFor(int field) { return PinnedModes[field]; }
         public static void SetPinnedMode(int field, int mode)
         {
             // Name for pinned vessels is always 2, whatever mode is requested.
-            if (field == 0) PinnedModes[0] = 2;
+            if (field == LabelName) PinnedModes[LabelName] = 2;
             else
             {
-                bool nameOnly = (field == LabelAdv || field == LabelFuel);
-                PinnedModes[field] = Math.Max(nameOnly ? 0 : 1, Math.Min(2, mode));
+                bool detail = (field == LabelAdv || field == LabelFuel);
+                PinnedModes[field] = Math.Max(detail ? 0 : 1, Math.Min(2, mode));
             }
         }
         public static int RoleModeFor(bool current, int field)
@@ -820,10 +822,10 @@ namespace RealShipIcons
         public static void SetRoleMode(bool current, int field, int mode)
         {
             int[] m = current ? CurrentModes : TargetModes;
-            bool nameOnly = (field == LabelAdv || field == LabelFuel);
+            bool detail = (field == LabelAdv || field == LabelFuel);
             // A hidden request on Name or Tel becomes 1, so the current vessel and the target keep
             // a name.
-            if (mode == 0 && !nameOnly) mode = 1;
+            if (mode == 0 && !detail) mode = 1;
             m[field] = Math.Max(0, Math.Min(2, mode));
         }
         // A pinned vessel uses the pinned modes, then the current vessel,
@@ -842,13 +844,13 @@ namespace RealShipIcons
         public static void ResetLabelModes()
         {
             for (int i = 0; i < 4; i++) {
-                CurrentModes[i] = PinnedResetDefault(i);
-                TargetModes[i] = PinnedResetDefault(i);
+                CurrentModes[i] = RoleResetDefault(i);
+                TargetModes[i] = RoleResetDefault(i);
             }
-            PinnedModes[0] = 2;  // Name default
-            PinnedModes[1] = 2;
-            PinnedModes[2] = 0;
-            PinnedModes[3] = 0;
+            PinnedModes[LabelName] = 2;
+            PinnedModes[LabelTel] = 2;
+            PinnedModes[LabelAdv] = 0;
+            PinnedModes[LabelFuel] = 0;
             // Drops every per-type override, so all types fall back to DefaultLabelMode.
             LabelModes.Clear();
             DefaultLabelMode = 1; // Name

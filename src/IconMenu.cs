@@ -1024,75 +1024,75 @@ namespace RealShipIcons
             // The ring is bright where `ell` is within about 0.9/5.8 of 1, which is about 0.9 px
             // across the short axis.
             float band = Mathf.Clamp01(1.0f - Mathf.Abs(ell - 1f) * 5.8f / 0.9f);
-            Color equator = new Color(0.55f, 0.88f, 1.0f, band * 0.95f);
+            Color ring = new Color(0.55f, 0.88f, 1.0f, band * 0.95f);
             bool below = u.y < 0f;
             // The ring half with u.y ≥ 0 is drawn before the ship and the other half after it, so
             // the ring passes behind the ship on one side and in front on the other.
-            if (!below) bg = Over(bg, equator);
+            if (!below) bg = Over(bg, ring);
 
             // ship body along a 45° axis; negative v lies behind it
-            float fa = 45f * Mathf.Deg2Rad;
-            Vector2 fz = new Vector2(Mathf.Cos(fa), Mathf.Sin(fa));
-            Vector2 fz2 = new Vector2(-fz.y, fz.x);
-            // Projects the point onto the ship's axis: `v` is the distance along it, `fw` the
-            // sideways offset.
-            float v = Vector2.Dot(p, fz);    // + forward, - back
-            float fw = Vector2.Dot(p, fz2);  // sideways offset
-            float flame = 0f, stripeRate = 0f;
-            Color warm = new Color(0.95f, 0.97f, 1f, 1f);
+            float shipAngle = 45f * Mathf.Deg2Rad;
+            Vector2 shipAxis = new Vector2(Mathf.Cos(shipAngle), Mathf.Sin(shipAngle));
+            Vector2 sideAxis = new Vector2(-shipAxis.y, shipAxis.x);
+            // Projects the point onto the ship's axis: `v` is the distance along it, `sideways` the
+            // offset across it.
+            float v = Vector2.Dot(p, shipAxis);         // + forward, - back
+            float sideways = Vector2.Dot(p, sideAxis);
+            float bodyHalf = 0f, cover = 0f;
+            Color bodyColor = new Color(0.95f, 0.97f, 1f, 1f);
             Color red = new Color(1f, 0.38f, 0.28f, 1f);
             // The exhaust colour blends from orange at v = −12 to yellow at v = −7.
             Color orange = Color.Lerp(new Color(1f, 0.55f, 0.1f), new Color(1f, 0.92f, 0.35f), Mathf.Clamp01((v + 12f) / 5f));
-            Color stripe = warm;
+            Color shipColor = bodyColor;
             // The body is 3.1 px wide from v = −7 to 3.5, then narrows along a quarter ellipse to
             // a point at v = 10.
-            if (v >= -7f && v <= 3.5f) { flame = 3.1f; }
+            if (v >= -7f && v <= 3.5f) { bodyHalf = 3.1f; }
             else if (v > 3.5f && v <= 10f)
             {
                 float taper = (v - 3.5f) / (10f - 3.5f);
-                flame = 3.1f * Mathf.Sqrt(Mathf.Max(0f, 1f - taper * taper));
+                bodyHalf = 3.1f * Mathf.Sqrt(Mathf.Max(0f, 1f - taper * taper));
             }
             // Coverage is 1 well inside the half-width and falls to 0 about half a pixel beyond
             // it.
-            if (flame > 0f) stripeRate = Mathf.Clamp01(flame - Mathf.Abs(fw) + 0.5f);
+            if (bodyHalf > 0f) cover = Mathf.Clamp01(bodyHalf - Mathf.Abs(sideways) + 0.5f);
             if (v >= -8f && v < -2.5f)
             {
                 // The fins widen toward the back, from 3.1 at v = −2.5 to about 6.1 at v = −8.
                 // They count only outside 2.4 px sideways, and only where they cover more than the
                 // body.
-                float rf = 3.1f + (-2.5f - v) * 0.55f;
-                float rr = Mathf.Clamp01(rf - Mathf.Abs(fw) + 0.5f);
-                if (Mathf.Abs(fw) > 2.4f && rr > stripeRate) { stripeRate = rr; stripe = red; }
+                float finHalf = 3.1f + (-2.5f - v) * 0.55f;
+                float finCover = Mathf.Clamp01(finHalf - Mathf.Abs(sideways) + 0.5f);
+                if (Mathf.Abs(sideways) > 2.4f && finCover > cover) { cover = finCover; shipColor = red; }
             }
             // exhaust flame behind the body
             if (v < -7f && v >= -12.5f)
             {
                 // The exhaust narrows from half-width 2.2 at v = −7 to zero at v = −12.5.
-                float of = 2.2f * (1f - (-7f - v) / 5.5f);
-                float os = Mathf.Clamp01(of - Mathf.Abs(fw) + 0.5f);
-                if (os > stripeRate) { stripeRate = os; stripe = orange; }
+                float exhaustHalf = 2.2f * (1f - (-7f - v) / 5.5f);
+                float exhaustCover = Mathf.Clamp01(exhaustHalf - Mathf.Abs(sideways) + 0.5f);
+                if (exhaustCover > cover) { cover = exhaustCover; shipColor = orange; }
             }
-            if (stripeRate > 0f)
+            if (cover > 0f)
             {
                 // A disc of radius 1.9 centred at v = 2.2 tints only the body colour blue; fins
                 // and exhaust keep their colours.
-                float core = Mathf.Clamp01(1.9f - new Vector2(v - 2.2f, fw).magnitude + 0.5f);
-                if (core > 0f && stripe == warm) stripe = Color.Lerp(warm, new Color(0.25f, 0.55f, 0.9f), core);
-                stripe.a = stripeRate;
-                bg = Over(bg, stripe);
+                float core = Mathf.Clamp01(1.9f - new Vector2(v - 2.2f, sideways).magnitude + 0.5f);
+                if (core > 0f && shipColor == bodyColor) shipColor = Color.Lerp(bodyColor, new Color(0.25f, 0.55f, 0.9f), core);
+                shipColor.a = cover;
+                bg = Over(bg, shipColor);
             }
-            if (below) bg = Over(bg, equator);
+            if (below) bg = Over(bg, ring);
 
             // yellow dot on the orbit ellipse
-            float ft = 38f * Mathf.Deg2Rad;
+            float dotAngle = 38f * Mathf.Deg2Rad;
             // Point at parameter 38° on the ellipse in the ring's frame; the next line rotates it
             // back to tile space, the inverse of the rotation used for `u`.
-            Vector2 nose = new Vector2(15.5f * Mathf.Cos(ft), 5.8f * Mathf.Sin(ft));
-            Vector2 noseU = new Vector2(nose.x * cos - nose.y * sin, nose.x * sin + nose.y * cos); // ellipse is tilted
-            float dn = (p - noseU).magnitude;
+            Vector2 dotRing = new Vector2(15.5f * Mathf.Cos(dotAngle), 5.8f * Mathf.Sin(dotAngle));
+            Vector2 dot = new Vector2(dotRing.x * cos - dotRing.y * sin, dotRing.x * sin + dotRing.y * cos); // ellipse is tilted
+            float dotDist = (p - dot).magnitude;
             // Solid within about 2.4 px of that point, fading over one pixel.
-            float c = Mathf.Clamp01(2.4f - dn + 0.5f);
-            if (c > 0f) bg = Over(bg, new Color(1f, 0.72f, 0.2f, c));
+            float dotCover = Mathf.Clamp01(2.4f - dotDist + 0.5f);
+            if (dotCover > 0f) bg = Over(bg, new Color(1f, 0.72f, 0.2f, dotCover));
             return bg;
         }
 
@@ -1112,7 +1112,7 @@ namespace RealShipIcons
                 for (int x = 0; x < 38; x++)
                 {
                     Color acc = Color.clear;
-                    float watt = 0f;
+                    float weight = 0f;
                     for (int dy = 0; dy < 4; dy++)
                     {
                         for (int dx = 0; dx < 4; dx++)
@@ -1124,11 +1124,11 @@ namespace RealShipIcons
                             // edges: eight opaque white samples out of 16 give white at alpha 0.5,
                             // not grey.
                             acc += new Color(s.r * s.a, s.g * s.a, s.b * s.a, 0f);
-                            watt += s.a;
+                            weight += s.a;
                         }
                     }
                     float count = 16f;
-                    float aAvg = watt / count;
+                    float aAvg = weight / count;
                     Color outPx = aAvg > 0f ? new Color(acc.r / count / aAvg,
                             acc.g / count / aAvg,
                             acc.b / count / aAvg, aAvg)

@@ -228,8 +228,8 @@ namespace RealShipIcons
 
         bool warned;
 
-        static readonly System.Collections.Generic.Dictionary<Guid, ShownEntry> shownCache
-            = new System.Collections.Generic.Dictionary<Guid, ShownEntry>();
+        static readonly Dictionary<Guid, ShownEntry> shownCache
+            = new Dictionary<Guid, ShownEntry>();
 
         struct ShownEntry { public bool Val; public float At; }
 
@@ -312,12 +312,12 @@ namespace RealShipIcons
                     // about 9 frames.
                     f = Mathf.MoveTowards(f, prox ? 1f : 0f, dt / 0.15f);
                     full[v.id] = f;
-                    Color col0 = v.orbitDriver != null ? v.orbitDriver.orbitColor : Color.white;
-                    col0.a = 1f;
+                    Color orbitColor = v.orbitDriver != null ? v.orbitDriver.orbitColor : Color.white;
+                    orbitColor.a = 1f;
                     // The full orbit appears once the fade passes 0.01, and the trail dims to 65%
                     // as it completes.
-                    if (f > 0.01f) DrawOrbitFast(cam, v, o, ut, col0, 0.8f * f, 2.6f, false, 0);
-                    DrawOrbitFast(cam, v, o, ut, col0, 1f - 0.35f * f, 4.6f, true,
+                    if (f > 0.01f) DrawOrbitFast(cam, v, o, ut, orbitColor, 0.8f * f, 2.6f, false, 0);
+                    DrawOrbitFast(cam, v, o, ut, orbitColor, 1f - 0.35f * f, 4.6f, true,
                         Mathf.Clamp(Settings.TrailLength, 0.05f, 0.9f));
                 }
                 GL.PopMatrix();
@@ -459,8 +459,8 @@ namespace RealShipIcons
                 DrawOrbit(cam, o, ut, col, alpha, width, trail, frac, trail ? TrailSamples : FullSamples);
                 return;
             }
-            Ring R = GetRing(v.id, o);
-            if (R == null) return; // ring builds capped for this frame
+            Ring ring = GetRing(v.id, o);
+            if (ring == null) return; // ring builds capped for this frame
             double tStart, tEnd;
             // A trail covers frac of a period ending now; the full orbit covers one period
             // starting now.
@@ -477,15 +477,15 @@ namespace RealShipIcons
             // The exact endpoints, at k 0 and 1, are forced in even when closer than MinPointGap.
             AddPoint(cam, o.getPositionAtUT(tStart), 0, camPos, bodyPos, bodyRad, true);
             // Ring points in [tStart, tEnd), counted across period wraps.
-            long j0 = LowerBound(R, tStart), j1 = LowerBound(R, tEnd);
+            long j0 = LowerBound(ring, tStart), j1 = LowerBound(ring, tEnd);
             for (long j = j0; j < j1; j++)
             {
                 long cyc; int idx;
                 Unwrap(j, out cyc, out idx);
-                double tAbs = R.TPeri + cyc * R.Period + R.TOff[idx];
+                double tAbs = ring.TPeri + cyc * ring.Period + ring.TOff[idx];
                 // k runs from 0 at tStart to 1 at tEnd: the oldest point of a trail, or now for a
                 // full orbit.
-                AddPoint(cam, center + R.Rel[idx], (float)((tAbs - tStart) / span),
+                AddPoint(cam, center + ring.Rel[idx], (float)((tAbs - tStart) / span),
                     camPos, bodyPos, bodyRad, false);
             }
             AddPoint(cam, o.getPositionAtUT(tEnd), 1, camPos, bodyPos, bodyRad, true);
@@ -532,33 +532,33 @@ namespace RealShipIcons
             }
             // Each run of visible points becomes two triangle strips, one per
             // side, fading from the line's centre to transparent at its edge.
-            int i2 = 0;
-            while (i2 < pn)
+            int runStart = 0;
+            while (runStart < pn)
             {
                 // Hidden points split the line into separate runs.
-                if (!bufOk[i2]) { i2++; continue; }
-                int j2 = i2;
-                while (j2 + 1 < pn && bufOk[j2 + 1]) j2++;
-                if (j2 > i2)
+                if (!bufOk[runStart]) { runStart++; continue; }
+                int runEnd = runStart;
+                while (runEnd + 1 < pn && bufOk[runEnd + 1]) runEnd++;
+                if (runEnd > runStart)
                 {
                     for (int side = -1; side <= 1; side += 2)
                     {
                         GL.Begin(GL.TRIANGLE_STRIP);
-                        for (int i = i2; i <= j2; i++)
+                        for (int i = runStart; i <= runEnd; i++)
                         {
                             Color cc = colBuf[i];
                             // Edge vertices get alpha 0 and centre vertices full alpha, which
                             // gives the soft edge.
                             Color cz = cc; cz.a = 0f;
                             Vector2 p = bufP[i];
-                            Vector2 out_ = p + nrmBuf[i] * (hwBuf[i] * side);
-                            GL.Color(cz); GL.Vertex3(out_.x, out_.y, 0);
+                            Vector2 edge = p + nrmBuf[i] * (hwBuf[i] * side);
+                            GL.Color(cz); GL.Vertex3(edge.x, edge.y, 0);
                             GL.Color(cc); GL.Vertex3(p.x, p.y, 0);
                         }
                         GL.End();
                     }
                 }
-                i2 = j2 + 1;
+                runStart = runEnd + 1;
             }
         }
 
@@ -583,11 +583,11 @@ namespace RealShipIcons
                 // Beyond 3e7 s the span is clamped to 2e6 s.
                 if (double.IsInfinity(tte) || double.IsNaN(tte) || tte <= 0 || tte > 3e7) tte = 2e6;
                 // Never reach back before the start of the patch.
-                double lead2 = Math.Min(tte, Math.Max(0, ut - o.StartUT));
-                // Reaches back 0.6 × frac × tte, capped by lead2: tte = 1e6 s and frac 0.5 give
+                double lead = Math.Min(tte, Math.Max(0, ut - o.StartUT));
+                // Reaches back 0.6 × frac × tte, capped by lead: tte = 1e6 s and frac 0.5 give
                 // 3e5 s, unless the patch began more recently.
-                if (trail) { t0 = ut - Math.Min(lead2, tte * 0.3 * frac * 2.0); t1 = ut; }
-                else { t0 = ut - lead2; t1 = ut + tte; }
+                if (trail) { t0 = ut - Math.Min(lead, tte * 0.3 * frac * 2.0); t1 = ut; }
+                else { t0 = ut - lead; t1 = ut + tte; }
             }
             if (t1 - t0 < 0.001) return;
 

@@ -47,7 +47,7 @@ namespace RealShipIcons
         /// Static so other code can queue requests without a reference to this add-on; Update
         /// copies them into urgentAt and empties the list.
         /// </summary>
-        private static readonly List<System.Guid> pendingRefresh = new List<System.Guid>();
+        private static readonly List<Guid> pendingRefresh = new List<Guid>();
         /// <summary>
         /// Incremented by RequestRefreshAll; Update compares it with seenGeneration and clears the
         /// capture and urgency times when they differ.
@@ -256,7 +256,7 @@ namespace RealShipIcons
             if (IconSwapper.VisibleActiveId != a.id) return;
             try
             {
-                var sw = System.Diagnostics.Stopwatch.StartNew();
+                var sw = Stopwatch.StartNew();
                 SnapshotResult shot = SnapshotRenderer.RenderAnimated(a);
                 if (shot == null) return;
                 bool changed = IconCache.Store(a.id, shot);

@@ -15,6 +15,6 @@ namespace RealShipIcons
         /// <summary>
         /// Printed only while Verbose is set; Info, Warn and Error always print.
         /// </summary>
-        public static void Dbg(string msg) { if (Verbose) Debug.Log("[RealShipIcons] (debug) " + msg); }
+        public static void Dbg(string msg) { if (Verbose) Debug.Log(Prefix + "(debug) " + msg); }
     }
 }
